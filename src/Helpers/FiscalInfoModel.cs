@@ -1,0 +1,8 @@
+namespace NorbeRex.Helpers;
+
+public class FiscalInfoModel
+{
+    public string OrderGuid { get; set; }
+        
+    public string FiscalUrl { get; set; }
+}

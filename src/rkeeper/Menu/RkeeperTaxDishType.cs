@@ -1,0 +1,9 @@
+namespace rkeeper.Menu
+{
+    class RkeeperTaxDishType
+    {
+		public string Ident { get; set; }
+		public string ItemIdent { get; set; }
+		public string Name { get; set; }
+	}
+}

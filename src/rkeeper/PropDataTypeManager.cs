@@ -1,0 +1,87 @@
+using NorbeRex.Properties;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Security;
+using System.Text;
+using System.Xml;
+using rkeeper.Helpers;
+using rkeeper.Menu;
+
+namespace NorbeRex.rkeeper;
+
+class PropDataTypeManager
+{
+    private readonly string _login;
+    private readonly string _password;
+
+    /// <summary>
+    /// https://10.10.1.140:21042/rk7api/v0/xmlinterface.xml
+    /// </summary>
+    public string Url { get; set; }
+
+    public int? Timeout { get; set; }
+
+    public PropDataTypeManager(int? timeout = null) : this(AppSettings.Default.RkeeperRefServerUrl,
+        AppSettings.Default.RkeeperRefServerLogin, AppSettings.Default.RkeeperRefServerPass, timeout)
+    {
+    }
+
+    /// <summary>
+    /// https://10.10.1.140:21042/rk7api/v0/xmlinterface.xml
+    /// </summary>
+    /// <param name="url">10.10.1.140:21042</param>
+    public PropDataTypeManager(string url, string login, string password, int? timeout = null)
+    {
+        if (!string.IsNullOrEmpty(url))
+        {
+            Url = $"https://{url}/rk7api/v0/xmlinterface.xml";
+        }
+
+        _login = login;
+        _password = password;
+        Timeout = timeout;
+
+        ServicePointManager.ServerCertificateValidationCallback +=
+            (sender, certificate, chain, sslPolicyErrors) =>
+                sslPolicyErrors == SslPolicyErrors.None || IsRefServerRequest(sender);
+    }
+
+    private bool IsRefServerRequest(object sender)
+    {
+        return sender is HttpWebRequest request
+               && Uri.TryCreate(Url, UriKind.Absolute, out var serverUri)
+               && Uri.Compare(request.RequestUri, serverUri, UriComponents.SchemeAndServer,
+                   UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+    }
+
+    public List<MenuPropDataType> List()
+    {
+        var request =
+            "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"GeneratedPropTypes\" PropMask=\"items.(ItemIdent,GUIDString, RKPropName)\"/></RK7Query>";
+
+        using var wc = WebClientEx.GetWebClient(Url, _login, _password, Timeout);
+        var byteData = wc.UploadData("", Encoding.UTF8.GetBytes(request));
+        var stringData = Encoding.UTF8.GetString(byteData);
+        if (stringData.Contains("<Items/>"))
+        {
+            return new List<MenuPropDataType>();
+        }
+
+        var startIndex = stringData.IndexOf("<Items>");
+        var str = stringData.Substring(startIndex);
+        var endIndex = str.IndexOf("</Items>") + "</Items>".Length;
+        str = str.Substring(0, endIndex);
+        XmlDocument doc = new XmlDocument();
+        doc.LoadXml(str);
+
+        string s = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
+        s = s.Replace("\"@", "\"");
+        s = s.Replace("\"Item\": [", "[");
+        s = s.Substring(0, s.Length - 1).Substring(1);
+
+        var list = JsonConvert.DeserializeObject<List<MenuPropDataType>>(s);
+        return list;
+    }
+}
