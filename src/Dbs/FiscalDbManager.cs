@@ -252,7 +252,7 @@ WHERE OrderId = @OrderId AND IsRefund = @IsRefund AND Sum = @Sum;", conn))
         /// <summary>
         /// Получить запись по OrderId и IsRefund без учета суммы. Игнорирует записи RahmatQR начальных состояний.
         /// </summary>
-        public static FiscalizedOrder? GetFiscalizedOrder(string orderId, bool isRefund)
+        public static FiscalizedOrder? GetFiscalizedOrder(string orderId, bool isRefund = false)
         {
             using (var conn = new SQLiteConnection(connectionString))
             {

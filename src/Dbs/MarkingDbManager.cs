@@ -102,7 +102,7 @@ namespace NorbeRex.Dbs
         }
 
         // 4. Проверка записи
-        public static bool HasInDb(string mark, string mxik)
+        public static bool HasInDb(string mark, string mxik = null)
         {
             try
             {

@@ -6,7 +6,7 @@ using System.Text;
 using NorbeRex.Helpers;
 using NorbeRex.Models;
 using rkeeper.Helpers;
-using NorbeRex.Services.MultibankApiService;
+using static NorbeRex.Services.MultibankApiService;
 using NorbeRex.FiscalDriveModels;
 using Newtonsoft.Json;
 using NorbeRex.Dbs;

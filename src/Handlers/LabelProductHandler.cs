@@ -26,7 +26,7 @@ namespace NorbeRex.Handlers
                 if (AppSettings.Default.POSSystem != "r_keeper" && AppSettings.Default.POSSystem != "iiko")
                 {
                     statusCode = 400;
-                    responseString = Utils.CreateHttpResponseString(false, statusCode, $"Â \"{AppSettings.Default.POSSystem}\" íå ïîääåðæèâàåò ýòîò ôóíêöèîíàë");
+                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: $"Â \"{AppSettings.Default.POSSystem}\" íå ïîääåðæèâàåò ýòîò ôóíêöèîíàë");
 
                     return (responseString, "application/json", statusCode);
                 }
@@ -35,7 +35,7 @@ namespace NorbeRex.Handlers
                 if (string.IsNullOrEmpty(tsdCode) || tsdCode != AppSettings.Default.TSDCode)
                 {
                     statusCode = 401;
-                    responseString = Utils.CreateHttpResponseString(false, statusCode, "Äëÿ ýòîãî êîíòðàãåíòà íå âêëþ÷åí ýòîò ôóíêöèîíàë");
+                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: "Äëÿ ýòîãî êîíòðàãåíòà íå âêëþ÷åí ýòîò ôóíêöèîíàë");
 
                     return (responseString, "application/json", statusCode);
                 }

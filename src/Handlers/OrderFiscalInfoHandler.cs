@@ -69,7 +69,7 @@ namespace NorbeRex.Handlers
                 {
                     Logger.Error("OrderFiscalInfoHandler -> Error in request contents: " + errorMessage);
                     statusCode = 400;
-                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorMessage);
+                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: errorMessage);
                 }
             }
             catch(Exception ex)

@@ -164,7 +164,7 @@ namespace NorbeRex.Handlers
                 jsonResponse = Utils.CreateHttpResponseString(
                     false,
                     statusCode,
-                    $"{ex.Message}"
+                    errorText: $"{ex.Message}"
                 );
             }
 

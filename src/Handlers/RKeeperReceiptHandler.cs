@@ -7,7 +7,7 @@ using NorbeRex.rkeeper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NorbeRex.Properties;
-using NorbeRex.Services.MultibankApiService;
+using static NorbeRex.Services.MultibankApiService;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -85,7 +85,7 @@ namespace NorbeRex.Handlers
                 else
                 {
                     statusCode = (int)HttpStatusCode.BadRequest;
-                    responseString = Utils.CreateHttpResponseString(false, statusCode, Transliter.Translate("Неизвестный документ"));
+                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: Transliter.Translate("Неизвестный документ"));
                 }
             }
             catch (Exception ex)
@@ -150,7 +150,7 @@ namespace NorbeRex.Handlers
                 if (notFound)
                 {
                     statusCode = (int)HttpStatusCode.BadRequest;
-                    responseString = Utils.CreateHttpResponseString(false, statusCode, Transliter.Translate("Поле OrderGuid не заполнено"));
+                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: Transliter.Translate("Поле OrderGuid не заполнено"));
                 }
             }
             catch (Exception ex)
@@ -344,7 +344,7 @@ namespace NorbeRex.Handlers
                     }
                     else
                     {
-                        responseString = Utils.CreateHttpResponseString(false, statusCode, errorMessage);
+                        responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: errorMessage);
                     }
 
                     Logger.Error("проверка ИКПУ 2: " + responseString);
@@ -611,13 +611,13 @@ namespace NorbeRex.Handlers
                     else
                     {
                         statusCode = (int)HttpStatusCode.BadRequest;
-                        responseString = Utils.CreateHttpResponseString(false, statusCode, Transliter.Translate("Не удалось распознать необходимые параметры из URL: " + globalFiscalId));
+                        responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: Transliter.Translate("Не удалось распознать необходимые параметры из URL: " + globalFiscalId));
                     }
                 }
                 else
                 {
                     statusCode = (int)HttpStatusCode.BadRequest;
-                    responseString = Utils.CreateHttpResponseString(false, statusCode, Transliter.Translate("Необходимое поле LinkReceipt отсутствует в документе"));
+                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: Transliter.Translate("Необходимое поле LinkReceipt отсутствует в документе"));
                 }
             }
             else if (fiscalDocument.DocType == "Report")
@@ -635,7 +635,7 @@ namespace NorbeRex.Handlers
             else
             {
                 statusCode = (int)HttpStatusCode.BadRequest;
-                responseString = Utils.CreateHttpResponseString(false, statusCode, Transliter.Translate("Неизвестный тип документа: " + fiscalDocument.DocType));
+                responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: Transliter.Translate("Неизвестный тип документа: " + fiscalDocument.DocType));
             }
 
             return infoToMultibank;

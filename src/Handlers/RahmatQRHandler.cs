@@ -110,7 +110,7 @@ namespace NorbeRex.Handlers
                 {
                     Logger.Error("RahmatQRHandler -> Error in request contents: " + errorMessage);
                     statusCode = 400;
-                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorMessage);
+                    responseString = Utils.CreateHttpResponseString(false, statusCode, errorText: errorMessage);
                 }
             }
             catch(Exception ex)

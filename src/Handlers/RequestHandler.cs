@@ -454,7 +454,7 @@ namespace NorbeRex.Handlers
                                             var result = await fiscalDrive.SendSaleReceipt(fiscalReceipt).ConfigureAwait(false);
                                             if (result.Error == null)
                                             {
-                                                var insertResult = Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
+                                                Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
                                                 {
                                                     Method = "SendSaleReceipt",
                                                     AppletVersion = result.Result.AppletVersion,
@@ -608,7 +608,7 @@ namespace NorbeRex.Handlers
                                             {
                                                 cacheKeyGetInfo = System.Guid.NewGuid().ToString();
                                             }
-                                            var insertResult = Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
+                                            Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
                                             {
                                                 Method = "SendRefundReceipt",
                                                 AppletVersion = result.Result.AppletVersion,
@@ -693,7 +693,7 @@ namespace NorbeRex.Handlers
                                     if (result.Error == null)
                                     {
                                         var orderId = System.Guid.NewGuid().ToString();
-                                        var insertResult = Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
+                                        Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
                                         {
                                             Method = "SendAdvanceReceipt",
                                             AppletVersion = result.Result.AppletVersion,
@@ -754,7 +754,7 @@ namespace NorbeRex.Handlers
                                     if (result.Error == null)
                                     {
                                         var orderId = System.Guid.NewGuid().ToString();
-                                        var insertResult = Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
+                                        Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
                                         {
                                             Method = "SendCreditReceipt",
                                             AppletVersion = result.Result.AppletVersion,

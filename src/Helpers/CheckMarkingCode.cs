@@ -16,7 +16,7 @@ public static class CheckMarkingCode
 {
     private static readonly Dictionary<string, int> CashSaleSpiCs = new();
 
-    public static (string code, string spic) Base64MarkingCode(string base64)
+    public static (string qrCode, string barcode) Base64MarkingCode(string base64)
     {
         if (string.IsNullOrEmpty(base64))
         {
@@ -158,7 +158,7 @@ public static class CheckMarkingCode
         return Regex.Replace(input, pattern, "");
     }
 
-    public static (bool isValidated, bool unavailable, string message) ValidationMarkingCode(string tin,
+    public static (bool isValid, bool isTasnifAvailable, string errorMsg) ValidationMarkingCode(string tin,
         ValidationMarkingCodeProductModel[] products)
     {
         if (AppSettings.Default.AllowValidationMarkingCode)

@@ -8,7 +8,6 @@
  */
 using System;
 using System.IO;
-using NorbeRex.ViewModels.Configurations;
 using Serilog;
 using Serilog.Configuration;
 using Log = Serilog.Log;

@@ -8,7 +8,7 @@ using rkeeper.Helpers;
 
 namespace NorbeRex.Helpers;
 
-using MXIKService.Helpers;
+using global::MXIKService.Helpers;
 using System;
 
 public class RouteResult(string content, string contentType = "application/json", int statusCode = 200)
@@ -31,12 +31,12 @@ public class RouteResult(string content, string contentType = "application/json"
     /// </summary>
     public static RouteResult MethodNotAllowed()
     {
-        return new RouteResult(Utils.CreateHttpResponseString(false, 405, "Метод HTTP должен быть POST".Translate()), statusCode: 405);
+        return new RouteResult(Utils.CreateHttpResponseString(false, 405, errorText: "Метод HTTP должен быть POST".Translate()), statusCode: 405);
     }
 
     public static RouteResult BadRequest(string message = "Неизвестный запрос")
     {
-        return new RouteResult(Utils.CreateHttpResponseString(false, 400, message.Translate()), statusCode: 400);
+        return new RouteResult(Utils.CreateHttpResponseString(false, 400, errorText: message.Translate()), statusCode: 400);
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using NorbeRex.MXIK.Models;
 using MXIKService.Helpers;
 using System.Collections.Generic;
 

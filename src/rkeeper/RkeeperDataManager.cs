@@ -3,7 +3,6 @@ using System.Linq;
 using NorbeRex.Dbs;
 using NorbeRex.Models;
 using NorbeRex.Properties;
-using rkeeper.BL;
 using rkeeper.Menu;
 
 namespace NorbeRex.rkeeper;

@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 using NorbeRex.Properties;
 using Newtonsoft.Json;
-using rkeeper.BL;
 using rkeeper.Helpers;
 
 namespace NorbeRex.rkeeper;

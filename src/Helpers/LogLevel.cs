@@ -1,0 +1,12 @@
+namespace NorbeRex.Helpers
+{
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Information,
+        Warning,
+        Error,
+        Critical
+    }
+}

@@ -1,0 +1,6 @@
+namespace NorbeRex.Printers
+{
+    public class PrinterStatusInfo
+    {
+    }
+}
