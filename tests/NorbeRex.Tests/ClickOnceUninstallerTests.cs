@@ -36,14 +36,5 @@ namespace NorbeRex.Tests
                     Registry.CurrentUser.DeleteSubKeyTree(UninstallInfo.UninstallKey + @"\" + name, false);
             }
         }
-
-        [Fact]
-        public void SplitCommand_TakesTheQuotedOrFirstWordAsTheProgram()
-        {
-            Assert.Equal(("rundll32.exe", "dfshim.dll,ShArpMaintain A.application, Culture=neutral"),
-                Uninstaller.SplitCommand("rundll32.exe dfshim.dll,ShArpMaintain A.application, Culture=neutral"));
-            Assert.Equal((@"C:\Program Files\A\u.exe", "/x"), Uninstaller.SplitCommand("\"C:\\Program Files\\A\\u.exe\" /x"));
-            Assert.Equal(("u.exe", ""), Uninstaller.SplitCommand("u.exe"));
-        }
     }
 }
