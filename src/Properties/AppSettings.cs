@@ -121,6 +121,7 @@ namespace NorbeRex.Properties
         public string ShiftsDbPath { get; set; } = "shifts.db";
         public bool AllowSendReceiptToMultibank { get; set; } = true;
         public string VatInfoLastCheckDate { get; set; } = "";
+        public string InternetCheckAddress { get; set; } = "8.8.8.8";
 
         // ── Static load / save ────────────────────────────────────────────────
 

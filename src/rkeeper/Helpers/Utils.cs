@@ -284,7 +284,7 @@ namespace rkeeper.Helpers
             {
                 using (System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping())
                 {
-                    System.Net.NetworkInformation.PingReply reply = ping.Send("8.8.8.8", 1000);
+                    System.Net.NetworkInformation.PingReply reply = ping.Send(NorbeRex.Properties.AppSettings.Default.InternetCheckAddress, 1000);
                     return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
                 }
             }
