@@ -887,6 +887,7 @@ namespace NorbeRex.Handlers
 
                     if (closeZReportResult.Result != null)
                     {
+                        MyHttpService.ZReportOpened = false;
                         fmDriver.SyncZReports();
                         statusCode = 200;
                         closeZReportResult.Result.fiscalSn = Utils.GetSN();
@@ -966,6 +967,7 @@ namespace NorbeRex.Handlers
             Dictionary<string, object> infoToMultibank = null;
             if (openZReportResult.Result != null)
             {
+                MyHttpService.ZReportOpened = true;
                 statusCode = 200;
                 openZReportResult.Result.fiscalSn = Utils.GetSN();
                 responseString = Utils.CreateHttpResponseString(true, statusCode, "", openZReportResult.Result, jsonRpcRequest.JsonRpc, jsonRpcRequest.Id);
@@ -1027,6 +1029,7 @@ namespace NorbeRex.Handlers
 
                 if (openZReportResult.Error.Code == 36912) // Z report opened already
                 {
+                    MyHttpService.ZReportOpened = true;
                     statusCode = 200;
                     responseString = Utils.CreateHttpResponseString(true, statusCode, "", jsonRpcRequest.JsonRpc, jsonRpcRequest.Id);
                 }

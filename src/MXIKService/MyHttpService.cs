@@ -103,7 +103,7 @@ namespace NorbeRex.MXIKService
 
         private static async Task ListenAsync(HttpListener listener)
         {
-            while (listener.IsListening)
+            while (_listener == listener)
             {
                 HttpListenerContext context;
                 try
@@ -112,7 +112,7 @@ namespace NorbeRex.MXIKService
                 }
                 catch (Exception ex)
                 {
-                    if (!listener.IsListening) break;
+                    if (_listener != listener) break;
                     Logger.Error(ex, "MyHttpService.ListenAsync");
                     continue;
                 }
@@ -146,7 +146,7 @@ namespace NorbeRex.MXIKService
                 result.AfterResponse?.Invoke();
                 if (result.MultibankReceipt != null && AppSettings.Default.AllowSendReceiptToMultibank)
                 {
-                    MultibankApiService.SendOperationsQueue(result.MultibankReceipt, context.Request.Url.AbsolutePath);
+                    await MultibankApiService.SendOperationsQueue(result.MultibankReceipt, "receipt").ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
