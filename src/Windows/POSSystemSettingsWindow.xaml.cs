@@ -87,6 +87,11 @@ namespace NorbeRex.Windows
                         AppSettings.Default.CashName = response.tradepoint_name;
                         AppSettings.Default.FiscalSN = response.module_name;
                         AppSettings.Default.Save();
+                        txtLegalName.Text = response.name;
+                        txtINN.Text = response.tin_or_pinfl;
+                        txtAddress.Text = response.tradepoint_address;
+                        txtCashName.Text = response.tradepoint_name;
+                        txtFiscalSN.Text = response.module_name;
                     }
                 }
                 catch (Exception)
