@@ -274,7 +274,7 @@ namespace rkeeper.Helpers
         }
 
         /// <summary>
-        /// Sends one ping to a fixed address with a 1000 ms timeout; any status other than Success,
+        /// Sends one ping to AppSettings.InternetCheckAddress with a 1000 ms timeout; any status other than Success,
         /// such as TimedOut, gives false. Only PingException is caught and logged, and other
         /// exceptions reach the caller.
         /// </summary>
