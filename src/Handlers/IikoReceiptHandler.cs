@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -9,6 +10,7 @@ using rkeeper.Helpers;
 using static NorbeRex.Services.MultibankApiService;
 using NorbeRex.FiscalDriveModels;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using NorbeRex.Dbs;
 using NorbeRex.Properties;
 
@@ -34,6 +36,8 @@ namespace NorbeRex.Handlers
                 
                 System.IO.File.WriteAllText("iiko_receipt.json", requestContent);
                 var receipt = JsonConvert.DeserializeObject<Receipt>(requestContent);
+                var time = DateTime.ParseExact(JObject.Parse(requestContent)["Time"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                receipt.Time = time;
 
                 FiscalDrive fiscalDrive = new FiscalDrive();
                 ResultModel<FiscalReceiptDataResultModel> result = fiscalDrive.SendSaleReceipt(receipt).Result;
@@ -115,7 +119,7 @@ namespace NorbeRex.Handlers
                             Discount = item.Discount,
                             DiscountPer = 0,
                             Mark = false,
-                            CommitentTin = item.CommissionInfo.TIN,
+                            CommitentTin = item.CommissionInfo != null ? item.CommissionInfo.TIN : "",
                             ClassifierClassCode = item.SPIC,
                             Label = item.Label,
                             VatPercent = item.VATPercent,
