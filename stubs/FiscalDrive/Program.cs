@@ -6,7 +6,8 @@
  *    (setting FiscalDriveApiUrl = http://127.0.0.1:RPC_PORT/rpc/api);
  *  - on REST_PORT: the paths that src/FiscalDriveModels/FiscalDriveService.cs posts
  *    (setting FiscalDriveServiceBaseUrl = http://127.0.0.1:REST_PORT).
- * Its state is kept in memory: Z-reports that open and close, a receipt sequence, and sale and refund
+ * Its state is kept in memory: Z-reports that open and close (a closed one reads with a blank OpenTime
+ * over JSON-RPC, as FiscalDriveService.cs presents it), a receipt sequence, and sale and refund
  * totals by cash and card summed from the receipts sent. The fiscal sign is an HMAC of the receipt
  * keyed by the FactoryID, not the device's own. Nothing goes to a tax server: the sync paths only
  * count stored items as sent. Errors carry the names that FiscalDriveErrorMessages translates; 36912
@@ -161,7 +162,7 @@ namespace FiscalDriveStandIn
                         TotalSaleCash = z.SaleCash, TotalSaleCard = z.SaleCard, TotalSaleVAT = z.SaleVAT,
                         TotalRefundCash = z.RefundCash, TotalRefundCard = z.RefundCard, TotalRefundVAT = z.RefundVAT,
                         FirstReceiptSeq = z.FirstReceiptSeq.ToString(), LastReceiptSeq = z.LastReceiptSeq.ToString(),
-                        OpenTime = z.OpenTime.ToString(Time), CloseTime = z.CloseTime?.ToString(Time) ?? ""
+                        OpenTime = z.CloseTime == null ? z.OpenTime.ToString(Time) : "", CloseTime = z.CloseTime?.ToString(Time) ?? ""
                     };
                 case "Api.OpenZReport":
                     OpenZReport();

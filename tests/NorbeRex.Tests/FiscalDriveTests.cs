@@ -54,7 +54,7 @@ namespace NorbeRex.Tests
             Items = { new Item { Name = "Tea", SPIC = "10999001001000000", Amount = 1000, Price = cash + card, VAT = (cash + card) * 12 / 112, VATPercent = 12 } }
         };
 
-        // Open, open again, a sale, a refund of part of it, the Z-report totals, close, close again
+        // Open, open again, a sale, a refund of part of it, the Z-report totals, close, close again, read as closed
         static async Task<(ResultModel<OpenZReportResultModel> openedTwice, ResultModel<CloseZReportResultModel> closedTwice)> RunShift(Guid shiftId)
         {
             var drive = new FiscalDrive();
@@ -76,6 +76,7 @@ namespace NorbeRex.Tests
 
             Assert.NotNull((await drive.CloseZReport()).Result);
             var closedTwice = await drive.CloseZReport();
+            Assert.Equal("", (await drive.GetZReportInfo()).Result.OpenTime); // read as closed, as RKeeperReceiptHandler asks
 
             var rows = ShiftDbManager.GetShifts();
             Assert.Equal(2, rows.Count);
