@@ -175,7 +175,7 @@ namespace NorbeRex
             }
 
             bool needUpdate = false;
-            string selected = cmbFiscalDrive.SelectedItem?.ToString() ?? "";
+            string selected = cmbFiscalDrive.Items.Count > 0 ? cmbFiscalDrive.SelectedItem?.ToString() ?? "" : AppSettings.Default.FiscalFactoryId;
             if (AppSettings.Default.FiscalFactoryId != selected)
             {
                 needUpdate = true;

@@ -85,7 +85,7 @@ namespace NorbeRex
             }
             finally
             {
-                if (string.IsNullOrEmpty(initialTradepointId))
+                if (!string.IsNullOrEmpty(initialTradepointId))
                 {
                     Properties.AppSettings.Default.TradepointId = initialTradepointId;
                     Properties.AppSettings.Default.Save();

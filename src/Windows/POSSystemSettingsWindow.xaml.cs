@@ -16,9 +16,9 @@ namespace NorbeRex.Windows
             this.posSystemStep.Visibility = Visibility.Visible;
             rkeeperSettingsStep.Visibility = fiscalInfoStep.Visibility = Visibility.Collapsed;
 
-            if (!string.IsNullOrEmpty(AppSettings.Default.RKeeperFiscalSn))
+            if (!string.IsNullOrEmpty(AppSettings.Default.FiscalSN))
             {
-                txtFiscalSN.Text = AppSettings.Default.RKeeperFiscalSn;
+                txtFiscalSN.Text = AppSettings.Default.FiscalSN;
             }
 
             if (!string.IsNullOrEmpty(AppSettings.Default.LegalName))
