@@ -83,7 +83,7 @@ namespace NorbeRex.Dbs
                         // single-item Insert.
                         command.CommandText = "DELETE FROM DRAFT_MXIK";
                         command.Parameters.Add("@UpdateAt", DbType.DateTime2);
-                        command.Parameters["@UpdateAt"].Value = now.ToString("yyyy-MM-dd HH:mm:ss.sss");
+                        command.Parameters["@UpdateAt"].Value = now.ToString("yyyy-MM-dd HH:mm:ss.fff");
 
                         command.ExecuteNonQuery();
                     }
@@ -112,7 +112,7 @@ namespace NorbeRex.Dbs
                             // Stored as 1 or 0, and List maps only 1 back to true.
                             command.Parameters["@Permitted"].Value = item.Permitted ? 1 : 0;
                             command.Parameters["@Unit"].Value = item.Unit;
-                            command.Parameters["@UpdateAt"].Value = now.ToString("yyyy-MM-dd HH:mm:ss.sss");
+                            command.Parameters["@UpdateAt"].Value = now.ToString("yyyy-MM-dd HH:mm:ss.fff");
                             command.ExecuteNonQuery();
                         }
                     }
@@ -152,7 +152,7 @@ namespace NorbeRex.Dbs
                     command.Parameters["@PackageCode"].Value = item.PackageCode;
                     command.Parameters["@Permitted"].Value = item.Permitted ? 1 : 0;
                     command.Parameters["@Unit"].Value = item.Unit;
-                    command.Parameters["@UpdateAt"].Value = now.ToString("yyyy-MM-dd HH:mm:ss.sss");
+                    command.Parameters["@UpdateAt"].Value = now.ToString("yyyy-MM-dd HH:mm:ss.fff");
                     command.ExecuteNonQuery();
                 }
             }

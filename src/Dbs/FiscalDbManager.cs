@@ -60,7 +60,7 @@ namespace NorbeRex.Dbs
                     cmd.ExecuteNonQuery();
                     
                     var columns = new HashSet<string>();
-                    using (var pragmaCmd = new SQLiteCommand("PRAGMA table_info(Shifts);", conn))
+                    using (var pragmaCmd = new SQLiteCommand("PRAGMA table_info(FiscalizedOrders);", conn))
                     using (var pragmaReader = pragmaCmd.ExecuteReader())
                     {
                         while (pragmaReader.Read())

@@ -76,7 +76,7 @@ namespace NorbeRex.FiscalDriveModels
                     {
                         FactoryID = svcResult.Result.Select(s => s.FactoryID).ToArray()
                     },
-                    Error = svcResult.Error,
+                    Error = svcResult?.Error,
                     FMVersion0400 = true
                 };
             }

@@ -204,6 +204,11 @@ namespace NorbeRex.FiscalDriveModels
         /// </summary>
         public async Task<ResultModel<SendReceiptResultModel>> SendReceipt()
         {
+            if (string.IsNullOrEmpty(_factoryID))
+            {
+                _factoryID = await this.GetFiscalFactoryId();
+            }
+
             var result = await Send<GetInfoParamModel, SendReceiptResultModel>("Api.SendReceipt", new GetInfoParamModel { FactoryID = _factoryID });
             
             // Проверяем на ошибку 0xFEFF (фискальное устройство заблокировано)

@@ -614,7 +614,7 @@ namespace NorbeRex.FiscalDriveModels
                     Error = new JsonRpcResponseErrorModel()
                     {
                         Code = 500,
-                        Message = ex.StackTrace,
+                        Message = ex.Message,
                         Data = ""
                     }
                 };

@@ -57,7 +57,7 @@ public static class CheckMarkingCode
                 var code = match3.Groups[1].Value + match3.Groups[2].Value;
                 var spic = match3.Groups[1].Value[2] == '0'
                     ? match3.Groups[1].Value.Substring(3, 13)
-                    : match3.Groups[1].Value.Substring(2, 13);
+                    : match3.Groups[1].Value.Substring(2, 14);
                 return (code, spic);
             }
         }
@@ -68,7 +68,7 @@ public static class CheckMarkingCode
                 var code = match1.Groups[1].Value + match1.Groups[2].Value;
                 var spic = match1.Groups[1].Value[2] == '0'
                     ? match1.Groups[1].Value.Substring(3, 13)
-                    : match1.Groups[1].Value.Substring(2, 13);
+                    : match1.Groups[1].Value.Substring(2, 14);
                 return (code, spic);
             }
         }
@@ -79,7 +79,7 @@ public static class CheckMarkingCode
                 var code = match2.Groups[1].Value + match2.Groups[2].Value;
                 var spic = match2.Groups[1].Value[2] == '0'
                     ? match2.Groups[1].Value.Substring(3, 13)
-                    : match2.Groups[1].Value.Substring(2, 13);
+                    : match2.Groups[1].Value.Substring(2, 14);
                 return (code, spic);
             }
         }
@@ -90,7 +90,7 @@ public static class CheckMarkingCode
                 var code = match5.Groups[1].Value + match5.Groups[2].Value;
                 var spic = match5.Groups[1].Value[2] == '0'
                     ? match5.Groups[1].Value.Substring(3, 13)
-                    : match5.Groups[1].Value.Substring(2, 13);
+                    : match5.Groups[1].Value.Substring(2, 14);
                 return (code, spic);
             }
         }
@@ -176,7 +176,7 @@ public static class CheckMarkingCode
 
             try
             {
-                var httpClient = new HttpClient(new HttpClientHandler
+                using var httpClient = new HttpClient(new HttpClientHandler
                 {
                     Proxy = null,
                     UseProxy = false
@@ -188,7 +188,7 @@ public static class CheckMarkingCode
                 var basicAuthData = Convert.ToBase64String(Encoding.ASCII.GetBytes(basicAuthString));
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", basicAuthData);
 
-                var response = httpClient
+                using var response = httpClient
                     .PostAsync($"https://tasnif.soliq.uz/api/cl-api/marking/validation-onkm",
                         new StringContent(json, Encoding.UTF8, "application/json")).Result;
                 var result = response.Content.ReadAsStringAsync().Result;
@@ -276,7 +276,7 @@ public static class CheckMarkingCode
 
             try
             {
-                var httpClient = new HttpClient(new HttpClientHandler
+                using var httpClient = new HttpClient(new HttpClientHandler
                 {
                     Proxy = null,
                     UseProxy = false
@@ -289,7 +289,7 @@ public static class CheckMarkingCode
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", basicAuthData);
 
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = httpClient
+                using var response = httpClient
                     .PostAsync($"https://tasnif.soliq.uz/api/cl-api/integration-mxik/check/hazelcast?lang=ru",
                         content).Result;
                 var result = response.Content.ReadAsStringAsync().Result;
@@ -334,6 +334,8 @@ public static class CheckMarkingCode
                                     }
                                 }
                             }
+
+                            return (true, false, null, CashSaleSpiCs);
                         }
                         else
                         {
@@ -369,6 +371,7 @@ public static class CheckMarkingCode
                         return (false, true, "Сервис налоговой для проверки маркировки не доступен.", null);
                     }
                 }
+                return (false, true, result, null);
             }
             catch (Exception e)
             {

@@ -2,7 +2,7 @@
  * Writes application logs through Serilog to the console and to one file per hour, kept in a
  * folder per day under the user's local application data. Every public method goes through
  * GetLogger, which builds the logger on first use. When the clock enters a new hour, GetLogger
- * disposes the current logger and builds a new one. `_serilog` and `_currentPeriod` are static
+ * builds a new logger and then disposes the old one. `_serilog` and `_currentPeriod` are static
  * state shared by all callers and change only together under `Lock`. Messages are always passed as
  * a single `{Text}` property, so text is written as it stands.
  */
@@ -54,9 +54,7 @@ namespace NorbeRex.Helpers
                     return _serilog;
                 }
                 
-                (_serilog as IDisposable)?.Dispose();
-
-                _currentPeriod = currentHourPeriod;
+                var previous = _serilog as IDisposable;
 
                 // Папка по дате, файл по часу: log-15.txt
                 var date = now.ToString("dd-MM-yyyy");
@@ -77,6 +75,11 @@ namespace NorbeRex.Helpers
                         shared: true
                     )
                     .CreateLogger();
+
+                // The new key is set only after the new logger, and the old logger is disposed last,
+                // so the fast path is never left with the new key beside the disposed logger.
+                _currentPeriod = currentHourPeriod;
+                previous?.Dispose();
 
                 return _serilog;
             }

@@ -19,7 +19,7 @@ public static class NtpTime
         ntpData[0] = 0x1B; // LI = 0, VN = 3, Mode = 3 (client)
         IPEndPoint endPoint = new IPEndPoint(Dns.GetHostEntry(ntpServer).AddressList[0], 123);
 
-        using (UdpClient udpClient = new UdpClient())
+        using (UdpClient udpClient = new UdpClient(endPoint.AddressFamily))
         {
             udpClient.Connect(endPoint);
             udpClient.Send(ntpData, ntpData.Length);

@@ -62,6 +62,8 @@ namespace NorbeRex.Properties
         public int Port { get; set; } = 12346;
         public int MXIKActualDay { get; set; } = 1;
         public string RestaurantId { get; set; } = "";
+        public string ResidentApiLogin { get; set; } = "resident";
+        public string ResidentApiPassword { get; set; } = "YOUR_PASSWORD";
         public string FiscalDbPath { get; set; } = "";
         public bool AllowValidationMarkingCode { get; set; } = true;
         public string ValidationMarkingCodeLogin { get; set; } = "marking-user";

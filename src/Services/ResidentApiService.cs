@@ -21,9 +21,6 @@ namespace NorbeRex.Services
         private static int sleepTime = 500;
         
         private static string url = "https://resident-api.example";
-        
-        private const string login = "resident";
-        private const string password = "YOUR_PASSWORD";
         #endregion
 
         #region ===Public===
@@ -34,9 +31,8 @@ namespace NorbeRex.Services
             {
                 try
                 {
-                    var client = GetClient();
-                    var result = await client.GetAsync("api/order/GetOrdersWithoutFiscalInfo?restaurantId=" + restaurantId);
-                    client.Dispose();
+                    using var client = GetClient();
+                    using var result = await client.GetAsync("api/order/GetOrdersWithoutFiscalInfo?restaurantId=" + restaurantId);
                     if (result.IsSuccessStatusCode)
                     {
                         var resp = JsonConvert.DeserializeObject<ResponseModel<List<string>>>(await result.Content.ReadAsStringAsync());
@@ -46,9 +42,14 @@ namespace NorbeRex.Services
                     {
                         if (!isGettingToken)
                         {
-                            await GetToken();
-                            Thread.Sleep(sleepTime);
-                            return await GetOrdersWithoutFiscalInfo();
+                            isGettingToken = true;
+                            try
+                            {
+                                await GetToken();
+                                Thread.Sleep(sleepTime);
+                                return await GetOrdersWithoutFiscalInfo();
+                            }
+                            finally { isGettingToken = false; }
                         }
                     }
                     else
@@ -72,17 +73,21 @@ namespace NorbeRex.Services
                 var restaurantId = Properties.AppSettings.Default.RestaurantId;
                 if (!string.IsNullOrEmpty(restaurantId))
                 {
-                    var client = GetClient();
+                    using var client = GetClient();
                     var stringContent = new StringContent(JsonConvert.SerializeObject(infos), Encoding.UTF8, "application/json");
-                    var result = client.PostAsync("api/order/SetFiscalInfo?restaurantId=" + restaurantId, stringContent).Result;
-                    client.Dispose();
+                    using var result = client.PostAsync("api/order/SetFiscalInfo?restaurantId=" + restaurantId, stringContent).Result;
                     if (result.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         if (!isGettingToken)
                         {
-                            await GetToken();
-                            Thread.Sleep(sleepTime);
-                            await SetFiscalInfo(infos);
+                            isGettingToken = true;
+                            try
+                            {
+                                await GetToken();
+                                Thread.Sleep(sleepTime);
+                                await SetFiscalInfo(infos);
+                            }
+                            finally { isGettingToken = false; }
                         }
                     }
                     else if (!result.IsSuccessStatusCode)
@@ -134,14 +139,12 @@ namespace NorbeRex.Services
         {
             try
             {
-                var client = GetClient(false);
-                var stringContent = new StringContent(JsonConvert.SerializeObject(new TokenData(login, password)), Encoding.UTF8, "application/json");
-                var result = client.PostAsync("api/account/token", stringContent).Result;
-                client.Dispose();
+                using var client = GetClient(false);
+                var stringContent = new StringContent(JsonConvert.SerializeObject(new TokenData(Properties.AppSettings.Default.ResidentApiLogin, Properties.AppSettings.Default.ResidentApiPassword)), Encoding.UTF8, "application/json");
+                using var result = client.PostAsync("api/account/token", stringContent).Result;
                 if (result.IsSuccessStatusCode)
                 {
                     authenToken = JsonConvert.DeserializeObject<TokenData>(await result.Content.ReadAsStringAsync()).token;
-                    isGettingToken = true;
                     lastGetTokenDate = DateTime.Now;
                 }
             }

@@ -147,6 +147,7 @@ public static class UpdaterService
 
     public static async Task ForceUpdateAsync()
     {
+        bool ownsFlag;
         lock (Lock)
         {
             if (_updateManager == null)
@@ -154,6 +155,9 @@ public static class UpdaterService
                 Logger.Warn("ForceUpdateAsync: the updateManager is null");
                 return;
             }
+            // Under CheckForUpdatesAsync the flag is already held; only a flag taken here is cleared below
+            ownsFlag = !_isChecking;
+            _isChecking = true;
         }
 
         try
@@ -175,7 +179,7 @@ public static class UpdaterService
         }
         finally
         {
-            lock (Lock) { _isChecking = false; }
+            if (ownsFlag) lock (Lock) { _isChecking = false; }
         }
     }
 

@@ -21,7 +21,7 @@ namespace NorbeRex.Tests
 
         [Theory]
         [InlineData("010478006900001721ABCDEFGHIJKLM93dGVz", "010478006900001721ABCDEFGHIJKLM", "4780069000017")]
-        [InlineData("0114780069000017215abcDEF93ab12", "0114780069000017215abcDEF", "1478006900001")]
+        [InlineData("0114780069000017215abcDEF93ab12", "0114780069000017215abcDEF", "14780069000017")]
         [InlineData("04780069000017ABCDEFG1234", "04780069000017ABCDEFG", "4780069000017")]
         [InlineData("not a marking code", "not a marking code", null)]
         public void MarkingCodeRecognisesEachLayout(string scanned, string code, string spic)

@@ -120,6 +120,7 @@ namespace NorbeRex.Tests
             var open = await new FiscalDrive().OpenZReport(Guid.NewGuid());
             Assert.Equal(503, open.Error.Code);
             Assert.Empty(ShiftDbManager.GetShifts());
+            Assert.Equal(503, (await new FiscalDrive().SendReceipt()).Error.Code);
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -85,6 +88,44 @@ namespace NorbeRex.Tests
             Assert.Equal("301234567", stored.tin_or_pinfl);
             Assert.Equal("Ромашка 1", stored.tradepoint_name);
             Assert.Equal("Ташкент, ул. Навои 1", stored.tradepoint_address);
+        }
+
+        [Fact]
+        public async Task ResidentApiEndsWhenSignInIsRefusedAndTakesANewTokenWhenItsTokenIsRefused()
+        {
+            // Сервер резидентов: токен выдаётся, пока grant; заказы — только по последнему токену
+            bool grant = false;
+            string token = "";
+            int issued = 0;
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
+            listener.Start();
+            _ = Task.Run(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext c;
+                    try { c = listener.GetContext(); } catch { return; }
+                    var isToken = c.Request.Url.AbsolutePath == "/api/account/token";
+                    if (isToken && grant) token = "t" + ++issued;
+                    var ok = isToken ? grant : token != "" && c.Request.Headers["Authorization"] == "Bearer " + token;
+                    var body = Encoding.UTF8.GetBytes(isToken ? $"{{\"token\":\"{token}\"}}" : "{\"IsSuccess\":true,\"Result\":[\"o1\"]}");
+                    c.Response.StatusCode = ok ? 200 : 401;
+                    if (ok) c.Response.OutputStream.Write(body, 0, body.Length);
+                    c.Response.Close();
+                }
+            });
+            typeof(ResidentApiService).GetField("url", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, $"http://127.0.0.1:{_port}/");
+            _settings.RestaurantId = "r1";
+
+            var refused = ResidentApiService.GetOrdersWithoutFiscalInfo();
+            Assert.Same(refused, await Task.WhenAny(refused, Task.Delay(10000)));
+            Assert.Null(await refused);
+
+            grant = true;
+            Assert.Equal(new List<string> { "o1" }, await ResidentApiService.GetOrdersWithoutFiscalInfo());
+            token = "revoked";
+            Assert.Equal(new List<string> { "o1" }, await ResidentApiService.GetOrdersWithoutFiscalInfo());
         }
     }
 }
