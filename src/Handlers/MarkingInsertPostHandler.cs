@@ -51,7 +51,7 @@ namespace NorbeRex.Handlers
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(ex, $"MarkingInsertPostHelper -> MarkingDbManager.Insert error labels: {list}");
+                        Logger.Error(ex, $"MarkingInsertPostHelper -> MarkingDbManager.Insert error labels: {string.Join(", ", list)}");
                         throw;
                     }
                 }

@@ -104,7 +104,8 @@ namespace NorbeRex.Handlers
                     item.Error = errorMessage.ToString();
                 }
                 
-                Logger.Error($"MXIK error: {error}");
+                if (error.Length > 0)
+                    Logger.Error($"MXIK error: {error}");
 
                 responseString = JsonConvert.SerializeObject(new
                 {
@@ -120,7 +121,7 @@ namespace NorbeRex.Handlers
                 {
                     success = false,
                     resultModel = (List<ResultModel>)null,
-                    errrorMessage = ex.Message
+                    errorMessage = ex.Message
                 });
             }
 

@@ -125,7 +125,7 @@ namespace NorbeRex.Handlers
                 string filePath = Path.Combine(dirPath, $"rkeeper_receipt_confirm{DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")}.json");
                 Directory.CreateDirectory(dirPath);
                 string fixedJson = Utils.FixAmpersands(jsonContent);
-                using (FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate))
+                using (FileStream fs = new FileStream(filePath, FileMode.Create))
                 {
                     byte[] bytes = Encoding.UTF8.GetBytes(fixedJson);
                     fs.Write(bytes, 0, bytes.Length);
@@ -649,7 +649,7 @@ namespace NorbeRex.Handlers
             var originalValue = (myItem.Value - discountSum + markupSum) / (decimal.One + discountPercent);
             decimal discount = Math.Abs(originalValue * discountPerToDish);
             discount += Math.Abs(discountSum);
-            originalValue += markupToDish;
+            originalValue += markupToDish * myItem.Quantity;
 
             Logger.Info($"RKeeperReceiptHandler -> item id: {myItem.Id}, originalValue: {originalValue}, discount: {discount}, markupToDish:{markupToDish}");
 
@@ -706,7 +706,8 @@ namespace NorbeRex.Handlers
             {
                 actionId = fiscalDocument.Receipt.Order.Guid;
             }
-            fiscalReceipt.Time = DateTime.Now;
+            if (fiscalReceipt.Time < DateTime.Now) // сдвиг +5 секунд после открытия смены сохраняем
+                fiscalReceipt.Time = DateTime.Now;
             fiscalReceipt.OrderId = actionId;
             string jsonStr = JsonConvert.SerializeObject(fiscalReceipt);
             Logger.Info("RKeeperReceiptHandler -> SendSaleReceipt -> ReceiptJson: " + jsonStr);
@@ -805,7 +806,7 @@ namespace NorbeRex.Handlers
             {
                 AppSettings.Default.LastRKeeperReceiptJson = JsonConvert.SerializeObject(results);
                 AppSettings.Default.Save();
-                var actionId = Guid.NewGuid().ToString();
+                var actionId = string.IsNullOrEmpty(fiscalDocument?.Receipt?.Order?.Guid) ? Guid.NewGuid().ToString() : fiscalDocument.Receipt.Order.Guid;
                 FiscalDbManager.Insert(new Models.FiscalizedOrder
                 {
                     Method = "SendCreditReceipt",
@@ -814,6 +815,9 @@ namespace NorbeRex.Handlers
                     DateTime = results.Result.DateTime,
                     OrderId = actionId,
                     Json = jsonStr,
+                    QRCodeURL = results.Result.QRCodeURL,
+                    FiscalSign = results.Result.FiscalSign,
+                    ReceiptSeq = results.Result.ReceiptSeq,
                     IsRefund = false
                 });
                 Logger.Info("RKeeperReceiptHandler -> FiscalDriveAPI -> SendCreditReceipt actionId: " + actionId + ", soliq result success json: " + JsonConvert.SerializeObject(results.Result));
@@ -839,7 +843,7 @@ namespace NorbeRex.Handlers
             {
                 AppSettings.Default.LastRKeeperReceiptJson = JsonConvert.SerializeObject(results);
                 AppSettings.Default.Save();
-                var actionId = Guid.NewGuid().ToString();
+                var actionId = string.IsNullOrEmpty(fiscalDocument?.Receipt?.Order?.Guid) ? Guid.NewGuid().ToString() : fiscalDocument.Receipt.Order.Guid;
                 FiscalDbManager.Insert(new Models.FiscalizedOrder
                 {
                     Method = "SendAdvanceReceipt",
@@ -848,6 +852,9 @@ namespace NorbeRex.Handlers
                     DateTime = results.Result.DateTime,
                     OrderId = actionId,
                     Json = jsonStr,
+                    QRCodeURL = results.Result.QRCodeURL,
+                    FiscalSign = results.Result.FiscalSign,
+                    ReceiptSeq = results.Result.ReceiptSeq,
                     IsRefund = false
                 });
                 Logger.Info("RKeeperReceiptHandler -> FiscalDriveAPI -> SendAdvanceReceipt actionId: " + actionId + ", soliq result success json: " + JsonConvert.SerializeObject(results.Result));
@@ -932,7 +939,7 @@ namespace NorbeRex.Handlers
                         {
                             Name = rkeeper_logger.Utils.FixBrokenEncoding(xmlItem.Name),
                             Barcode = xmlItem.Barcode,
-                            Quantity = (xmlItem.Amount / 1000).ToString(),
+                            Quantity = (xmlItem.Amount / 1000M).ToString(CultureInfo.InvariantCulture),
                             Price = xmlItem.Price.ToString(),
                             Amount = xmlItem.Amount.ToString(),
                             PerVat = xmlItem.VATPercent.ToString(),
@@ -1036,7 +1043,7 @@ namespace NorbeRex.Handlers
                         {
                             Name = item.Name,
                             Barcode = item.Barcode,
-                            Quantity = (item.Amount / 1000).ToString(),
+                            Quantity = (item.Amount / 1000M).ToString(CultureInfo.InvariantCulture),
                             Price = item.Price.ToString(),
                             Amount = item.Amount.ToString(),
                             PerVat = item.VATPercent.ToString(),
@@ -1053,8 +1060,8 @@ namespace NorbeRex.Handlers
                             PriceSetCashbox = false,
                             OwnerType = (int)item.OwnerType,
                             ProductLabel = item.Label,
-                            ProductPackage = item.Units.ToString(),
-                            ProductPackageName = item.PackageCode,
+                            ProductPackage = item.PackageCode,
+                            ProductPackageName = "",
                             ProductId = null,
                             ProductExternalId = null
                         };

@@ -129,7 +129,8 @@ namespace NorbeRex.Handlers
                         case "Api.GetInfo":
                             {
 
-                                string cacheKeyGetInfo = $"RequestHandler.Api.GetInfo";
+                                // у каждого фискального модуля (FactoryID) свой кэш и свой фоллбэк
+                                string cacheKeyGetInfo = $"RequestHandler.Api.GetInfo.{(jsonRpcRequest.Params != null && jsonRpcRequest.Params.TryGetValue("FactoryID", out object factoryID) ? factoryID : null)}";
 
                                 // сделаем коллбек для Нукуса. Был баг 215-та ошибка при отправке чека. Кэш если в течение 10 секунд вызван метод GetInfo
                                 // реальный серийный номер generic И tasnif МОЖНО получить только через GetInfo, т.к. на методах продажу надо свой, при закрытии свой
@@ -140,12 +141,13 @@ namespace NorbeRex.Handlers
                                     result = await fiscalDrive.GetInfo().ConfigureAwait(false);
                                     if (result.Result == null || string.IsNullOrEmpty(result.Result.TerminalID)) // бывает при проблеме с налоговой
                                     {
-                                        // возьмем кэш из прошлых вызовов
-                                        result.Result = MyHttpService.Info;
+                                        // возьмем кэш из прошлых вызовов этого модуля, а если их не было - общий MyHttpService.Info
+                                        result.Result = MyHttpService.MemoryCache.Get<GetInfoResultModel>(cacheKeyGetInfo + ".Fallback") ?? MyHttpService.Info;
                                     }
                                     else // запомним для фоллбэка
                                     {
                                         MyHttpService.Info = result.Result;
+                                        MyHttpService.MemoryCache.Set(cacheKeyGetInfo + ".Fallback", result.Result);
                                     }
                                     MyHttpService.MemoryCache.Set(cacheKeyGetInfo, result, TimeSpan.FromSeconds(10));
                                 }
@@ -569,6 +571,7 @@ namespace NorbeRex.Handlers
                                         {
                                             statusCode = 400;
                                             responseString = Utils.CreateHttpResponseString(false, statusCode, "Метод - " + jsonRpcRequest.Method + ". Нет ключа «RefundInfo» в «params Receipt» и ключ «OrderId» пустой", null, jsonRpcRequest.JsonRpc, jsonRpcRequest.Id);
+                                            break;
                                         }
                                         var saleFiscalizedOrder = Dbs.FiscalDbManager.GetFiscalizedOrder(cacheKeyGetInfo);
                                         if (saleFiscalizedOrder == null)
@@ -927,7 +930,7 @@ namespace NorbeRex.Handlers
             {
                 closeZReportResult = new ResultModel<CloseZReportResultModel>()
                 {
-                    Error = result.Error
+                    Error = result.Error ?? info.Error
                 };
                 Logger.Error($"RequestHandler -> FiscalDrive -> CloseZReport -> Error: {JsonConvert.SerializeObject(result.Error ?? info.Error)}");
                 Console.WriteLine($"RequestHandler -> FiscalDrive -> CloseZReport -> Error: {JsonConvert.SerializeObject(result.Error ?? info.Error)}");
@@ -1105,7 +1108,7 @@ namespace NorbeRex.Handlers
                     {
                         Name = item.Name,
                         Barcode = item.Barcode,
-                        Quantity = (item.Amount / 1000).ToString(),
+                        Quantity = (item.Amount / 1000M).ToString(CultureInfo.InvariantCulture),
                         Price = item.Price.ToString(),
                         Amount = item.Amount.ToString(),
                         PerVat = item.VATPercent.ToString(),
@@ -1122,8 +1125,8 @@ namespace NorbeRex.Handlers
                         PriceSetCashbox = false,
                         OwnerType = (int)item.OwnerType,
                         ProductLabel = null,
-                        ProductPackage = item.Units.ToString(),
-                        ProductPackageName = item.PackageCode,
+                        ProductPackage = item.PackageCode,
+                        ProductPackageName = "",
                         ProductId = null,
                         ProductExternalId = null
                     }).ToList(),
@@ -1207,7 +1210,7 @@ namespace NorbeRex.Handlers
                     {
                         Name = item.Name,
                         Barcode = item.Barcode,
-                        Quantity = (item.Amount / 1000).ToString(),
+                        Quantity = (item.Amount / 1000M).ToString(CultureInfo.InvariantCulture),
                         Price = item.Price.ToString(),
                         Amount = item.Amount.ToString(),
                         PerVat = item.VATPercent.ToString(),
@@ -1224,8 +1227,8 @@ namespace NorbeRex.Handlers
                         PriceSetCashbox = false,
                         OwnerType = (int)item.OwnerType,
                         ProductLabel = null,
-                        ProductPackage = item.Units.ToString(),
-                        ProductPackageName = item.PackageCode,
+                        ProductPackage = item.PackageCode,
+                        ProductPackageName = "",
                         ProductId = null,
                         ProductExternalId = null
                     }).ToList(),

@@ -40,7 +40,8 @@ internal static class StatusPostHelper
                 }
             }
 
-            Logger.Error(string.Format("MXIK error: {0}", sbError));
+            if (sbError.Length > 0)
+                Logger.Error(string.Format("MXIK error: {0}", sbError));
             return (
                 JsonConvert.SerializeObject(new { result = sbError.Length <= 0, msg = sbError.ToString().Translate() }),
                 "application/json"

@@ -91,12 +91,12 @@ namespace NorbeRex.Printers
             // ---------- Mahsulotlar ----------
 
             List<Item> itemsToPrint = order.ReceiptItems;
-            Dictionary<string, List<string>> labelGroups = null;
+            Dictionary<Item, List<string>> labelGroups = null;
 
             if (groupItem)
             {
                 // Grouping returns a new list, so order.ReceiptItems itself is not replaced.
-                // labelGroups maps each merge key to the labels collected under it.
+                // labelGroups maps each merged row to the labels collected under it.
                 var (groupedItems, groups) = GroupLabeledItems(order.ReceiptItems);
                 itemsToPrint = groupedItems;
                 labelGroups = groups;
@@ -186,13 +186,12 @@ namespace NorbeRex.Printers
                     }
                     else if (groupItem && labelGroups != null)
                     {
-                        // This key must be built exactly as in GroupLabeledItems, or the merged
-                        // row finds no labels. Merged rows reach this branch because their Label
-                        // was set to null.
-                        string key = $"{item.Name}|{item.Price}|{item.VATPercent}";
-                        if (labelGroups.ContainsKey(key))
+                        // Merged rows reach this branch because their Label was set to null. The
+                        // row itself is the key, so an unlabeled item with the same name, price
+                        // and VAT percent prints none of the group's labels.
+                        if (labelGroups.ContainsKey(item))
                         {
-                            foreach (var lbl in labelGroups[key])
+                            foreach (var lbl in labelGroups[item])
                             {
                                 var cleanLbl = RemoveControlCharacters(lbl);
                                 _w.Line(Pair("MARK", cleanLbl));
@@ -261,7 +260,7 @@ namespace NorbeRex.Printers
                     // printerning widthChars iga qarab modul o‘lchamini hal qilish mumkin
                     int moduleSize =
                         _paper == ReceiptPaper.Mm80 ? 8 :
-                        _paper == ReceiptPaper.Mm70 ? 9 : 11;
+                        _paper == ReceiptPaper.Mm70 ? 7 : 6;
 
                     _w.QrCodeSimple(qrUrl, moduleSize);
                     // Alignment is reset so the feed and cut that follow start left-aligned.
@@ -277,7 +276,7 @@ namespace NorbeRex.Printers
 
         // ---------- Yordamchi guruhlash ----------
 
-        private static (List<Item>, Dictionary<string, List<string>>) GroupLabeledItems(List<Item> items)
+        private static (List<Item>, Dictionary<Item, List<string>>) GroupLabeledItems(List<Item> items)
         {
             // Merges items that carry a label and share name, price and VAT percent. Unlabeled
             // items pass through unchanged and keep their position. A null list yields two nulls,
@@ -287,7 +286,7 @@ namespace NorbeRex.Printers
 
             var result = new List<Item>(items.Count);
             var map = new Dictionary<string, Item>();
-            var groups = new Dictionary<string, List<string>>();
+            var groups = new Dictionary<Item, List<string>>();
 
             foreach (var it in items)
             {
@@ -299,15 +298,16 @@ namespace NorbeRex.Printers
 
                 string key = $"{it.Name}|{it.Price}|{it.VATPercent}";
 
-                // A repeat adds its Amount and VAT to the first copy and appends its label, while
-                // Price and the other fields stay those of the first occurrence. For example, two
-                // labeled items with Amount 1000 each become one row with Amount 2000 and two
-                // labels.
+                // A repeat adds its Amount, Price and VAT to the first copy and appends its label,
+                // while the other fields stay those of the first occurrence. For example, two
+                // labeled items with Amount 1000 and Price 800000 each become one row with Amount
+                // 2000, Price 1600000 and two labels.
                 if (map.TryGetValue(key, out Item exist))
                 {
                     exist.Amount += it.Amount;
+                    exist.Price += it.Price;
                     exist.VAT += it.VAT;
-                    groups[key].Add(it.Label);
+                    groups[exist].Add(it.Label);
                 }
                 else
                 {
@@ -329,7 +329,7 @@ namespace NorbeRex.Printers
                     // The copy is added to result at its first occurrence, so a merged row appears
                     // where the first labeled item stood.
                     result.Add(clone);
-                    groups[key] = new List<string> { it.Label };
+                    groups[clone] = new List<string> { it.Label };
                 }
             }
 
@@ -378,15 +378,16 @@ namespace NorbeRex.Printers
             if (left == null) left = "";
             if (right == null) right = "";
 
-            // The right text takes priority: it is cut to the width minus one, and the left text
-            // is cut to what remains minus one space. At 32 chars, "Jami:" (5) and "12500.5" (7)
-            // get 20 spaces between them. If the right text takes the width minus one, maxLeft is
-            // 0 and only the left text, cut to the width, is returned.
-            if (right.Length >= _widthChars)
-                right = right.Substring(0, _widthChars - 1);
+            // The right text takes priority, and the left text is cut to what remains minus one
+            // space. At 32 chars, "Jami:" (5) and "12500.5" (7) get 20 spaces between them. If the
+            // right text takes the width minus one or more, as a marking code on narrow paper,
+            // maxLeft is 0 or less: the left text, cut to the width, gets its own line and the
+            // whole right text follows, broken into lines of the width.
+            for (int i = _widthChars; i < right.Length; i += _widthChars + 1)
+                right = right.Insert(i, "\n");
 
             int maxLeft = _widthChars - right.Length - 1;
-            if (maxLeft < 1) return left.Substring(0, Math.Min(_widthChars, left.Length));
+            if (maxLeft < 1) return left.Substring(0, Math.Min(_widthChars, left.Length)) + "\n" + right;
 
             if (left.Length > maxLeft)
                 left = left.Substring(0, maxLeft);

@@ -132,16 +132,40 @@ namespace NorbeRex.Tests
         public void GroupedLabeledItemsPrintOneRowWithEveryMarkOnNarrowPaper()
         {
             Item Cola(string label) => new Item { Name = "Coca-Cola 0.5", Amount = 1000, Price = 800000, VAT = 85714, VATPercent = 12, Label = label };
-            var order = new FiscalizedOrder { ReceiptItems = new List<Item> { Cola("AAA"), Cola("BBB") } };
+            // the third Cola is unlabeled, so it stays a row of its own with no MARK lines
+            var order = new FiscalizedOrder { ReceiptItems = new List<Item> { Cola("AAA"), Cola("BBB"), Cola(null) } };
 
             var data = Builder(32).BuildFiscalCheck(order, groupItem: true);
             var lines = Lines(data, 32);
 
-            Assert.Equal(new[] { "Coca-Cola 0.5", "2  8000", Pair("Sh.J. QQS 12%", "1714.28", 32), Pair("MARK", "AAA", 32), Pair("MARK", "BBB", 32) },
-                Items(lines).Take(5));
+            Assert.Equal(new[] { "Coca-Cola 0.5", "2  16000", Pair("Sh.J. QQS 12%", "1714.28", 32), Pair("MARK", "AAA", 32), Pair("MARK", "BBB", 32),
+                    new string('-', 32), "Coca-Cola 0.5", "1  8000", Pair("Sh.J. QQS 12%", "857.14", 32), new string('-', 32) },
+                Items(lines).Take(10));
+            Assert.Contains(Pair("Jami:", "24000", 32), lines);
             // the ESC a 2 right alignment of the quantity and sum
-            Assert.Contains(Hex(new byte[] { 0x1B, (byte)'a', 2 }.Concat(Encoding.ASCII.GetBytes("2  8000\n"))), Hex(data));
+            Assert.Contains(Hex(new byte[] { 0x1B, (byte)'a', 2 }.Concat(Encoding.ASCII.GetBytes("2  16000\n"))), Hex(data));
             Assert.DoesNotContain("Fiskal ma'lumot", lines);
+        }
+
+        [Fact]
+        public void SignedCheckOn58mmKeepsTheMarkAndTheQrOnThePaper()
+        {
+            var mark = "0104780000000001215ABCDEFGHIJKL\u001d93Ab1c";
+            var order = new FiscalizedOrder
+            {
+                TerminalId = "UZ170703100123", ReceiptSeq = "42", DateTime = "20240501101500", FiscalSign = "123456789012",
+                ReceiptItems = new List<Item> { new Item { Name = "Pivo 0.5", Amount = 1000, Price = 1500000, VAT = 160714, VATPercent = 12, Label = mark } }
+            };
+            var data = Builder(32).BuildFiscalCheck(order);
+            var lines = Lines(data, 32);
+
+            // the code is longer than the line: the label on its own line, then all of the code
+            var code = mark.Replace("\u001d", "");
+            Assert.Equal(new[] { "MARK", code.Substring(0, 32), code.Substring(32) }, lines.SkipWhile(l => !l.StartsWith("MARK")).Take(3));
+
+            // the 80-byte URL makes a version 5 QR (37 modules a side at level M); a 58 mm head prints 384 dots
+            var at = Hex(data).IndexOf("1D-28-6B-03-00-31-43-") / 3 + 7;
+            Assert.True(data[at] * 37 <= 384, "module size " + data[at]);
         }
     }
 }
