@@ -260,7 +260,7 @@ namespace NorbeRex.Printers
                     // printerning widthChars iga qarab modul o‘lchamini hal qilish mumkin
                     int moduleSize =
                         _paper == ReceiptPaper.Mm80 ? 8 :
-                        _paper == ReceiptPaper.Mm70 ? 7 : 6;
+                        _paper == ReceiptPaper.Mm70 ? 9 : 6;
 
                     _w.QrCodeSimple(qrUrl, moduleSize);
                     // Alignment is reset so the feed and cut that follow start left-aligned.
