@@ -64,6 +64,7 @@ class PropDataTypeManager
         using var wc = WebClientEx.GetWebClient(Url, _login, _password, Timeout);
         var byteData = wc.UploadData("", Encoding.UTF8.GetBytes(request));
         var stringData = Encoding.UTF8.GetString(byteData);
+        Utils.CheckCommandResult(stringData);
         if (stringData.Contains("<Items/>"))
         {
             return new List<MenuPropDataType>();
@@ -75,6 +76,7 @@ class PropDataTypeManager
         str = str.Substring(0, endIndex);
         XmlDocument doc = new XmlDocument();
         doc.LoadXml(str);
+        doc.ConvertArray(new[] { "Item" });
 
         string s = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
         s = s.Replace("\"@", "\"");

@@ -107,6 +107,7 @@ class RkeeperCategoryManager
         wc.BaseAddress = Url;
         var byteData = wc.UploadData("", System.Text.Encoding.UTF8.GetBytes(request));
         var stringData = System.Text.Encoding.UTF8.GetString(byteData);
+        Utils.CheckCommandResult(stringData);
         if (stringData.Contains("<Items/>"))
         {
             return new();
@@ -118,6 +119,7 @@ class RkeeperCategoryManager
         str = str.Substring(0, endIndex);
         XmlDocument doc = new XmlDocument();
         doc.LoadXml(str);
+        doc.ConvertArray(new[] { "Item" });
 
         string s = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
         s = s.Replace("\"@", "\"");

@@ -33,7 +33,7 @@ public class RkeeperDataManager
         var productVms = (from product in products
                 join g1 in categories on product.MainParentIdent equals g1.Ident into g1s
                 from g1 in g1s.DefaultIfEmpty()
-                join g2 in categories on g1.MainParentIdent equals g2.Ident into g2s
+                join g2 in categories on g1?.MainParentIdent equals (long?)g2.Ident into g2s
                 from g2 in g2s.DefaultIfEmpty()
                 join modi in modis on (long?)product.ModiScheme equals modi.ModiScheme into _modi1s
                 from modi in _modi1s.DefaultIfEmpty()

@@ -60,6 +60,7 @@ internal class RkeeperModifierManager
 
             var doc = new XmlDocument();
             doc.LoadXml(sb);
+            doc.ConvertArray(new[] { "Item" });
             var jsonText = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
 
             jsonText = jsonText.Replace("\"@", "\"");
@@ -83,7 +84,7 @@ internal class RkeeperModifierManager
         var cmd =
             $"{"<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"MODISCHEMEDETAILS\" OnlyActive=\"1\" /></RK7Query>"}";
 
-        using (var wc = new WebClient())
+        using (var wc = WebClientEx.GetWebClient(Url, _login, _password, Timeout))
         {
             wc.UseDefaultCredentials = true;
             wc.Credentials = new NetworkCredential(_login, _password);
@@ -97,6 +98,7 @@ internal class RkeeperModifierManager
 
             var doc = new XmlDocument();
             doc.LoadXml(sb);
+            doc.ConvertArray(new[] { "Item" });
             var jsonText = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
 
             jsonText = jsonText.Replace("\"@", "\"");

@@ -21,10 +21,10 @@ namespace rkeeper.Helpers
 #pragma warning disable IDE0051 // Remove unused private members
         /// <summary>
         /// Wraps each occurrence of a named object in brackets, turning "name": {...} into "name":
-        /// [{...}], then recurses from the last scan position. Because the inserted bracket breaks
+        /// [{...}], then recurses from its opening brace. Because the inserted bracket breaks
         /// the "name": { pattern, an occurrence already handled no longer matches. The object's end
-        /// is found by text, not by parsing: it is the first '}' reached within ten characters
-        /// after a CRLF. For example "a": {\r\n  "x": 1\r\n} becomes "a": [{\r\n  "x": 1\r\n}].
+        /// is found by text, not by parsing: it is the first '}' that follows a CRLF and the same
+        /// indent as the name's line. For example "a": {\r\n  "x": 1\r\n} becomes "a": [{\r\n  "x": 1\r\n}].
         /// </summary>
         public static string ConvertObjToArray(string json, string objName, int index = 0)
 #pragma warning restore IDE0051 // Remove unused private members
@@ -38,19 +38,15 @@ namespace rkeeper.Helpers
                 // before it; after this insert the brace itself sits at firstIndex, which is where
                 // the scan starts.
                 json = json.Insert(firstIndex - 1, "[");
-                int indexOfNewLine = firstIndex;
-                bool objEndIsFind = false;
-                while (indexOfNewLine != -1 && json[indexOfNewLine] != '}' && !objEndIsFind)
-                {
-                    indexOfNewLine = json.IndexOf(CustomNewLine, indexOfNewLine);
-                    // Steps at most ten characters past the CRLF and stops on a '}'; if none is
-                    // reached, the outer loop searches for the next CRLF from where this left off.
-                    for (int i = 0; i < 10 && indexOfNewLine != -1 && json[indexOfNewLine] != '}'; indexOfNewLine++, i++) ;
-                }
+                // The closing brace starts its own line with the indent that precedes the name.
+                int lineStart = json.LastIndexOf('\n', firstIndex) + 1;
+                string objEnd = CustomNewLine + json.Substring(lineStart, firstIndex - objStart.Length - lineStart) + "}";
+                int indexOfNewLine = json.IndexOf(objEnd, firstIndex);
+                if (indexOfNewLine != -1) indexOfNewLine += objEnd.Length - 1;
                 json = json.Insert(indexOfNewLine + 1, "]");
-                // The recursive call searches for the next occurrence from the closing brace just
-                // found.
-                if (indexOfNewLine >= 0) index = indexOfNewLine;
+                // The recursive call searches for the next occurrence from the opening brace, so
+                // a same-named object nested in this one is wrapped too.
+                index = firstIndex;
                 return ConvertObjToArray(json, objName, index);
             }
             return json;
@@ -111,9 +107,9 @@ namespace rkeeper.Helpers
             //  add in all nodes
             foreach (XmlNode cnode in node.ChildNodes)
             {
-                if (cnode is XmlText)
+                if (cnode is XmlText || cnode is XmlCDataSection)
                 {
-                    // Text content is stored under the key "value", so <a id="1">x</a> yields {
+                    // Text and CDATA content is stored under the key "value", so <a id="1">x</a> yields {
                     // "id": "1", "value": "x" } once the sorted keys are written.
                     StoreChildNode(childNodeNames, "value", cnode.InnerText);
                 }
@@ -149,8 +145,9 @@ namespace rkeeper.Helpers
                 sbJSON.Remove(sbJSON.Length - 2, 2);
                 sbJSON.Append(" ], ");
             }
-            // Removes the trailing separator of the last member before the object is closed.
-            sbJSON.Remove(sbJSON.Length - 2, 2);
+            // Removes the trailing separator of the last member before the object is closed; an
+            // object without members has none.
+            if (childNodeNames.Count > 0) sbJSON.Remove(sbJSON.Length - 2, 2);
             sbJSON.Append(" }");
         }
 
@@ -319,8 +316,9 @@ namespace rkeeper.Helpers
 
         /// <summary>
         /// Throws through CheckCommandResult when the reply reports an error, and returns null when
-        /// the tag appears literally as &lt;tag/&gt;. Otherwise it serializes the tagged element
-        /// and returns the JSON without its outer braces.
+        /// the tag appears literally as &lt;tag/&gt;. Otherwise it serializes the tagged element,
+        /// with a single Item written as a one-item array, and returns the JSON without its outer
+        /// braces.
         /// </summary>
         public static string GetJson(string xml, string parenttag, bool innerXml = true)
         {
@@ -332,6 +330,7 @@ namespace rkeeper.Helpers
                 return null;
             }
             var doc = GetXmlDocumentByTag(xml, parenttag, innerXml);
+            doc.ConvertArray(new[] { "Item" });
             // The third argument omits the root object, so the tag name does not become an outer
             // key.
             string json = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
@@ -339,8 +338,9 @@ namespace rkeeper.Helpers
             json = json.Replace("\"@", "\"");
             json = json.Replace("\"Item\": [", "[");
             // When the text starts with '{', this keeps everything between the first and last
-            // brace, so { "a": 1 } becomes  "a": 1 .
-            json = json.Substring(json.IndexOf('{') + 1, json.LastIndexOf('}') - 1);
+            // brace, so { "a": 1 } becomes  "a": 1 ; a bare value, such as the string of a
+            // text-only element, is returned as serialized.
+            if (json.StartsWith("{")) json = json.Substring(json.IndexOf('{') + 1, json.LastIndexOf('}') - 1);
             return json;
         }
     }

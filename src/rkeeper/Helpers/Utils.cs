@@ -230,7 +230,7 @@ namespace rkeeper.Helpers
         /// <summary>
         /// Returns text unchanged when it is null or empty, already contains a Cyrillic letter, or
         /// contains neither 'Ð' nor 'Ñ'. Otherwise each character is turned back into a
-        /// windows-1251 byte and the bytes are read as UTF-8.
+        /// windows-1252 byte and the bytes are read as UTF-8.
         /// </summary>
         public static string FixBrokenEncoding(string text)
         {
@@ -241,7 +241,7 @@ namespace rkeeper.Helpers
 
             // Исправляем Mojibake Ð ¥Ñ€... -> настоящий русский
             if (text.Contains("Ð") || text.Contains("Ñ"))
-                return Encoding.UTF8.GetString(Encoding.GetEncoding("windows-1251").GetBytes(text));
+                return Encoding.UTF8.GetString(Encoding.GetEncoding("windows-1252").GetBytes(text));
 
             return text;
         }

@@ -109,12 +109,14 @@ namespace rkeeper.Menu
 				var xmlRequest = "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"GeneratedPropDatas\" OnlyActive=\"1\" PropMask=\"items.(ItemIdent, RKTypeIdent, ObjectIdent, PropertyVal)\"/></RK7Query>";
 				var response = client.UploadData(string.Empty, Encoding.UTF8.GetBytes(xmlRequest));
 				var jsonXML = Encoding.UTF8.GetString(response);
+				Utils.CheckCommandResult(jsonXML);
 				if (!jsonXML.Contains("<Items/>"))
 				{
 					var str = jsonXML.Substring(jsonXML.IndexOf("<Items>"));
 					str = str.Substring(0, str.IndexOf("</Items>") + 8);
 					var doc = new XmlDocument();
 					doc.LoadXml(str);
+					doc.ConvertArray(new[] { "Item" });
 					var json = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
 					json = json.Replace("\"@", "\"");
 					json = json.Replace("\"Item\": [", "[");
@@ -141,11 +143,13 @@ namespace rkeeper.Menu
 			var xmlRequest = "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"GeneratedPropTypes\" OnlyActive=\"1\" PropMask=\"items.(ItemIdent, RKTypeName)\"/></RK7Query>";
 			var response = client.UploadData(string.Empty, Encoding.UTF8.GetBytes(xmlRequest));
 			var jsonXML = Encoding.UTF8.GetString(response);
+			Utils.CheckCommandResult(jsonXML);
 			if (jsonXML.Contains("<Items/>")) return (null, null, null);
 			var str = jsonXML.Substring(jsonXML.IndexOf("<Items>"));
 			str = str.Substring(0, str.IndexOf("</Items>") + 8);
 			var doc = new XmlDocument();
 			doc.LoadXml(str);
+			doc.ConvertArray(new[] { "Item" });
 			var json = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
 			json = json.Replace("\"@", "\"");
 			json = json.Replace("\"Item\": [", "[");
@@ -162,11 +166,13 @@ namespace rkeeper.Menu
 			var xmlRequest = "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"TaxDishTypes\" PropMask=\"items.(ItemIdent, Name)\"/></RK7Query>";
 			var response = client.UploadData(string.Empty, Encoding.UTF8.GetBytes(xmlRequest));
 			var jsonXML = Encoding.UTF8.GetString(response);
+			Utils.CheckCommandResult(jsonXML);
 			if (jsonXML.Contains("<Items/>")) return null;
 			var str = jsonXML.Substring(jsonXML.IndexOf("<Items>"));
 			str = str.Substring(0, str.IndexOf("</Items>") + 8);
 			var doc = new XmlDocument();
 			doc.LoadXml(str);
+			doc.ConvertArray(new[] { "Item" });
 			var json = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
 			json = json.Replace("\"@", "\"");
 			json = json.Replace("\"Item\": [", "[");
