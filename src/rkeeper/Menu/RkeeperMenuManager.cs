@@ -61,11 +61,11 @@ namespace rkeeper.Menu
 				var json = Converter.GetJson(Encoding.UTF8.GetString(response), "Items", true);
 				if (string.IsNullOrEmpty(json)) return new List<RkeeperMenuItem>();
 				var items = JsonConvert.DeserializeObject<List<RkeeperMenuItem>>(json);
-				var mixkAndpcs = getMXIKsAndPCs(client);
-				var mxiks = mixkAndpcs.Item1;
-				var pcs = mixkAndpcs.Item2;
-				var rozlivs = mixkAndpcs.Item3;
-				var TaxDishTypes = getTaxDishTypes(client);
+				var propDatas = getMXIKsAndPCs(client);
+				var mxiks = propDatas.Item1;
+				var pcs = propDatas.Item2;
+				var rozlivs = propDatas.Item3;
+				var taxDishTypes = getTaxDishTypes(client);
 
 				foreach (var item in items)
 				{
@@ -84,7 +84,7 @@ namespace rkeeper.Menu
 
 
 
-                    var tax = TaxDishTypes?.FirstOrDefault(f => f.Ident == item.TaxDishType)?.Name;
+                    var tax = taxDishTypes?.FirstOrDefault(f => f.Ident == item.TaxDishType)?.Name;
 					if (!string.IsNullOrEmpty(tax)) { tax = string.Join("", tax.Where(w=>char.IsDigit(w)).ToArray()); } // остается только чило
 					item.Tax = tax;
 				}
@@ -104,15 +104,15 @@ namespace rkeeper.Menu
 			List<RkeeperMenuPropData> pcs = null;
 			List<RkeeperMenuPropData> rozlivs = null;
 			var typeIdent = getMXIKAndPCTypeIdent(client);
-			if (!string.IsNullOrEmpty(typeIdent.MXIKTyppeIdent))
+			if (!string.IsNullOrEmpty(typeIdent.MXIKTypeIdent))
 			{
 				var xmlRequest = "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"GeneratedPropDatas\" OnlyActive=\"1\" PropMask=\"items.(ItemIdent, RKTypeIdent, ObjectIdent, PropertyVal)\"/></RK7Query>";
 				var response = client.UploadData(string.Empty, Encoding.UTF8.GetBytes(xmlRequest));
-				var jsonXML = Encoding.UTF8.GetString(response);
-				Utils.CheckCommandResult(jsonXML);
-				if (!jsonXML.Contains("<Items/>"))
+				var xml = Encoding.UTF8.GetString(response);
+				Utils.CheckCommandResult(xml);
+				if (!xml.Contains("<Items/>"))
 				{
-					var str = jsonXML.Substring(jsonXML.IndexOf("<Items>"));
+					var str = xml.Substring(xml.IndexOf("<Items>"));
 					str = str.Substring(0, str.IndexOf("</Items>") + 8);
 					var doc = new XmlDocument();
 					doc.LoadXml(str);
@@ -127,8 +127,8 @@ namespace rkeeper.Menu
 
 					if (elements != null)
 					{
-						if (!string.IsNullOrEmpty(typeIdent.MXIKTyppeIdent)) mxiks = elements.Where(w => w.RKTypeIdent == typeIdent.MXIKTyppeIdent).ToList();
-						if (!string.IsNullOrEmpty(typeIdent.PCTyppeIdent)) pcs = elements.Where(w => w.RKTypeIdent == typeIdent.PCTyppeIdent).ToList();
+						if (!string.IsNullOrEmpty(typeIdent.MXIKTypeIdent)) mxiks = elements.Where(w => w.RKTypeIdent == typeIdent.MXIKTypeIdent).ToList();
+						if (!string.IsNullOrEmpty(typeIdent.PCTypeIdent)) pcs = elements.Where(w => w.RKTypeIdent == typeIdent.PCTypeIdent).ToList();
 						if (!string.IsNullOrEmpty(typeIdent.RozlivTypeIdent)) rozlivs = elements.Where(w => w.RKTypeIdent == typeIdent.RozlivTypeIdent).ToList();
 					}
 
@@ -138,14 +138,14 @@ namespace rkeeper.Menu
 		}
 
 
-		private (string MXIKTyppeIdent, string PCTyppeIdent, string RozlivTypeIdent) getMXIKAndPCTypeIdent(WebClient client)
+		private (string MXIKTypeIdent, string PCTypeIdent, string RozlivTypeIdent) getMXIKAndPCTypeIdent(WebClient client)
 		{
 			var xmlRequest = "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"GeneratedPropTypes\" OnlyActive=\"1\" PropMask=\"items.(ItemIdent, RKTypeName)\"/></RK7Query>";
 			var response = client.UploadData(string.Empty, Encoding.UTF8.GetBytes(xmlRequest));
-			var jsonXML = Encoding.UTF8.GetString(response);
-			Utils.CheckCommandResult(jsonXML);
-			if (jsonXML.Contains("<Items/>")) return (null, null, null);
-			var str = jsonXML.Substring(jsonXML.IndexOf("<Items>"));
+			var xml = Encoding.UTF8.GetString(response);
+			Utils.CheckCommandResult(xml);
+			if (xml.Contains("<Items/>")) return (null, null, null);
+			var str = xml.Substring(xml.IndexOf("<Items>"));
 			str = str.Substring(0, str.IndexOf("</Items>") + 8);
 			var doc = new XmlDocument();
 			doc.LoadXml(str);
@@ -165,10 +165,10 @@ namespace rkeeper.Menu
 		{
 			var xmlRequest = "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"TaxDishTypes\" PropMask=\"items.(ItemIdent, Name)\"/></RK7Query>";
 			var response = client.UploadData(string.Empty, Encoding.UTF8.GetBytes(xmlRequest));
-			var jsonXML = Encoding.UTF8.GetString(response);
-			Utils.CheckCommandResult(jsonXML);
-			if (jsonXML.Contains("<Items/>")) return null;
-			var str = jsonXML.Substring(jsonXML.IndexOf("<Items>"));
+			var xml = Encoding.UTF8.GetString(response);
+			Utils.CheckCommandResult(xml);
+			if (xml.Contains("<Items/>")) return null;
+			var str = xml.Substring(xml.IndexOf("<Items>"));
 			str = str.Substring(0, str.IndexOf("</Items>") + 8);
 			var doc = new XmlDocument();
 			doc.LoadXml(str);
