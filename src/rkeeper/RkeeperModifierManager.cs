@@ -44,7 +44,7 @@ internal class RkeeperModifierManager
             return new List<ModifierItem>();
 
         var cmd =
-            $"{"<?xml version=\"1.0\" encoding=\"utf-8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"MODIFIERS\" OnlyActive=\"1\" PropMask=\"items.(ItemIdent,SourceIdent,GUIDString,Code,MainParentIdent,ExtCode,Name,AltName,Status,Dish,MaxOneDish)\"/></RK7Query>"}";
+            "<?xml version=\"1.0\" encoding=\"utf-8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"MODIFIERS\" OnlyActive=\"1\" PropMask=\"items.(ItemIdent,SourceIdent,GUIDString,Code,MainParentIdent,ExtCode,Name,AltName,Status,Dish,MaxOneDish)\"/></RK7Query>";
         
         using (var wc = WebClientEx.GetWebClient(Url, _login, _password, Timeout))
         {
@@ -55,11 +55,11 @@ internal class RkeeperModifierManager
             var result = Encoding.UTF8.GetString(resultData);
             Utils.CheckCommandResult(result);
 
-            var sb = result.Substring(result.IndexOf("<Items>"));
-            sb = sb.Substring(0, sb.IndexOf("</Items>") + 8);
+            var itemsXml = result.Substring(result.IndexOf("<Items>"));
+            itemsXml = itemsXml.Substring(0, itemsXml.IndexOf("</Items>") + 8);
 
             var doc = new XmlDocument();
-            doc.LoadXml(sb);
+            doc.LoadXml(itemsXml);
             doc.ConvertArray(new[] { "Item" });
             var jsonText = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
 
@@ -82,7 +82,7 @@ internal class RkeeperModifierManager
     public List<ModifierSchemeDetails> GetModifierSchemeDetails()
     {
         var cmd =
-            $"{"<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"MODISCHEMEDETAILS\" OnlyActive=\"1\" /></RK7Query>"}";
+            "<?xml version=\"1.0\" encoding=\"utf - 8\"?><RK7Query><RK7CMD CMD=\"GetRefData\" RefName=\"MODISCHEMEDETAILS\" OnlyActive=\"1\" /></RK7Query>";
 
         using (var wc = WebClientEx.GetWebClient(Url, _login, _password, Timeout))
         {
@@ -93,11 +93,11 @@ internal class RkeeperModifierManager
             var result = Encoding.UTF8.GetString(resultData);
             Utils.CheckCommandResult(result);
 
-            var sb = result.Substring(result.IndexOf("<Items>"));
-            sb = sb.Substring(0, sb.IndexOf("</Items>") + 8);
+            var itemsXml = result.Substring(result.IndexOf("<Items>"));
+            itemsXml = itemsXml.Substring(0, itemsXml.IndexOf("</Items>") + 8);
 
             var doc = new XmlDocument();
-            doc.LoadXml(sb);
+            doc.LoadXml(itemsXml);
             doc.ConvertArray(new[] { "Item" });
             var jsonText = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented, true);
 
@@ -105,9 +105,7 @@ internal class RkeeperModifierManager
             jsonText = jsonText.Replace("\"Item\": [", "[");
             jsonText = jsonText.Substring(0, jsonText.Length - 1);
             jsonText = jsonText.Substring(1);
-            var items = JsonConvert.DeserializeObject<List<ModifierSchemeDetails>>(jsonText);
-
-            return items;
+            return JsonConvert.DeserializeObject<List<ModifierSchemeDetails>>(jsonText);
 
         }
     }
