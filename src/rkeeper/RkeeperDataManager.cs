@@ -15,9 +15,9 @@ public class RkeeperDataManager
 
         if (!string.IsNullOrEmpty(AppSettings.Default.RkMarkModiParent))
         {
-            foreach (var _markModis in AppSettings.Default.RkMarkModiParent.Split(','))
+            foreach (var markModiText in AppSettings.Default.RkMarkModiParent.Split(','))
             {
-                if (long.TryParse(_markModis, out var modi))
+                if (long.TryParse(markModiText, out var modi))
                 {
                     markModis.Add(modi);
                 }
@@ -35,8 +35,8 @@ public class RkeeperDataManager
                 from g1 in g1s.DefaultIfEmpty()
                 join g2 in categories on g1?.MainParentIdent equals (long?)g2.Ident into g2s
                 from g2 in g2s.DefaultIfEmpty()
-                join modi in modis on (long?)product.ModiScheme equals modi.ModiScheme into _modi1s
-                from modi in _modi1s.DefaultIfEmpty()
+                join modi in modis on (long?)product.ModiScheme equals modi.ModiScheme into productModis
+                from modi in productModis.DefaultIfEmpty()
                 where (modi != null && markModis.Contains(modi.MainParentIdent)) || mxikList.Contains(product.MXIK)
                 select new ProductViewModel
                 {
@@ -53,7 +53,7 @@ public class RkeeperDataManager
                 });
 
 
-        var groupped = productVms.GroupBy(g => g.Id).Select(s => new ProductViewModel
+        return productVms.GroupBy(g => g.Id).Select(s => new ProductViewModel
         {
             Id = s.Key,
             ProductName = s.First().ProductName,
@@ -64,8 +64,6 @@ public class RkeeperDataManager
             Barcodes = s.First().Barcodes,
             ConfiguredAsLabeled = s.First().ConfiguredAsLabeled
         }).ToList();
-
-        return  groupped;
     }
 
     public static List<ProductModel> GetProductModelList()
