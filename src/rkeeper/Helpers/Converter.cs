@@ -18,7 +18,6 @@ namespace rkeeper.Helpers
 {
     static class Converter
     {
-#pragma warning disable IDE0051 // Remove unused private members
         /// <summary>
         /// Wraps each occurrence of a named object in brackets, turning "name": {...} into "name":
         /// [{...}], then recurses from its opening brace. Because the inserted bracket breaks
@@ -27,9 +26,8 @@ namespace rkeeper.Helpers
         /// indent as the name's line. For example "a": {\r\n  "x": 1\r\n} becomes "a": [{\r\n  "x": 1\r\n}].
         /// </summary>
         public static string ConvertObjToArray(string json, string objName, int index = 0)
-#pragma warning restore IDE0051 // Remove unused private members
         {
-            string CustomNewLine = "\r\n";
+            string newLine = "\r\n";
             string objStart = "\"" + objName + "\": {";
             if (json.Contains(objStart))
             {
@@ -40,10 +38,10 @@ namespace rkeeper.Helpers
                 json = json.Insert(firstIndex - 1, "[");
                 // The closing brace starts its own line with the indent that precedes the name.
                 int lineStart = json.LastIndexOf('\n', firstIndex) + 1;
-                string objEnd = CustomNewLine + json.Substring(lineStart, firstIndex - objStart.Length - lineStart) + "}";
-                int indexOfNewLine = json.IndexOf(objEnd, firstIndex);
-                if (indexOfNewLine != -1) indexOfNewLine += objEnd.Length - 1;
-                json = json.Insert(indexOfNewLine + 1, "]");
+                string objEnd = newLine + json.Substring(lineStart, firstIndex - objStart.Length - lineStart) + "}";
+                int objEndIndex = json.IndexOf(objEnd, firstIndex);
+                if (objEndIndex != -1) objEndIndex += objEnd.Length - 1;
+                json = json.Insert(objEndIndex + 1, "]");
                 // The recursive call searches for the next occurrence from the opening brace, so
                 // a same-named object nested in this one is wrapped too.
                 index = firstIndex;
@@ -169,7 +167,7 @@ namespace rkeeper.Helpers
                     if (children.Count == 0)
                         nodeValue = null;
                     else if (children.Count == 1 && (children[0] is XmlText))
-                        nodeValue = ((XmlText)(children[0])).InnerText;
+                        nodeValue = children[0].InnerText;
                 }
             }
             // Add nodeValue to the List associated with each nodeName
@@ -306,7 +304,7 @@ namespace rkeeper.Helpers
                 throw new Exception($"XmlDocument DocumentElement {tag} not found");
             }
 
-            string finalXml = innerXml == true ? $"<{tag}>" + root.InnerXml + $"</{tag}>" : root.OuterXml;
+            string finalXml = innerXml ? $"<{tag}>" + root.InnerXml + $"</{tag}>" : root.OuterXml;
 
             xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(finalXml);
