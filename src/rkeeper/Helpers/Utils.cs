@@ -75,12 +75,12 @@ namespace rkeeper.Helpers
                             string rk7ErrorN = string.Empty;
                             if (commandResult.HasAttribute("RK7ErrorN"))
                             {
-                                rk7ErrorN = commandResult != null ? commandResult.Attributes["RK7ErrorN"]?.Value : null;
+                                rk7ErrorN = commandResult.Attributes["RK7ErrorN"]?.Value;
                             }
                             string errorText = string.Empty;
                             if(commandResult.HasAttribute("ErrorText"))
                             {
-                                errorText = commandResult != null ? commandResult.Attributes["ErrorText"]?.Value : null;
+                                errorText = commandResult.Attributes["ErrorText"]?.Value;
                             }
                             throw new RKeeperException(errorText, rk7ErrorN);
                         }
@@ -115,7 +115,7 @@ namespace rkeeper.Helpers
             XmlElement dataElem = document["Data"];
             if(dataElem != null && dataElem.HasAttribute("ErrorCode") && dataElem.HasAttribute("ErrorText"))
             {
-                throw new RKeeperException($"{dataElem.Attributes["ErrorText"].Value}", $"{dataElem.Attributes["ErrorCode"].Value}");
+                throw new RKeeperException(dataElem.Attributes["ErrorText"].Value, dataElem.Attributes["ErrorCode"].Value);
             }
         }
 
