@@ -83,7 +83,6 @@ class PropDataTypeManager
         s = s.Replace("\"Item\": [", "[");
         s = s.Substring(0, s.Length - 1).Substring(1);
 
-        var list = JsonConvert.DeserializeObject<List<MenuPropDataType>>(s);
-        return list;
+        return JsonConvert.DeserializeObject<List<MenuPropDataType>>(s);
     }
 }

@@ -126,7 +126,6 @@ class RkeeperCategoryManager
         s = s.Replace("\"Item\": [", "[");
         s = s.Substring(0, s.Length - 1).Substring(1);
 
-        var list = JsonConvert.DeserializeObject<List<CategoryItem>>(s);
-        return list;
+        return JsonConvert.DeserializeObject<List<CategoryItem>>(s);
     }
 }
