@@ -158,7 +158,7 @@ public static class CheckMarkingCode
         return Regex.Replace(input, pattern, "");
     }
 
-    public static (bool isValid, bool isTasnifAvailable, string errorMsg) ValidationMarkingCode(string tin,
+    public static (bool isValid, bool isTasnifNotAvailable, string errorMsg) ValidationMarkingCode(string tin,
         ValidationMarkingCodeProductModel[] products)
     {
         if (AppSettings.Default.AllowValidationMarkingCode)

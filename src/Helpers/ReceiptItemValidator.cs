@@ -203,9 +203,9 @@ namespace NorbeRex.Helpers
 
             var validationResult = CheckMarkingCode.ValidationMarkingCode(
                 AppSettings.Default.INN, productsForValidation.ToArray());
-            // The flag is copied from the reply's isTasnifAvailable value, so a later
+            // The flag is copied from the reply's isTasnifNotAvailable value, so a later
             // ValidateMarking call reads it.
-            result.TasnifNotAvailable = validationResult.isTasnifAvailable;
+            result.TasnifNotAvailable = validationResult.isTasnifNotAvailable;
 
             // One error with the API message is added only when the flag is clear and labels
             // exist. Any other failed reply adds a "requires a marking code" error for each
@@ -352,7 +352,7 @@ namespace NorbeRex.Helpers
 
             var result2 = CheckMarkingCode.ValidationMarkingCode(AppSettings.Default.INN, products);
             
-            result.TasnifNotAvailable = result2.isTasnifAvailable;
+            result.TasnifNotAvailable = result2.isTasnifNotAvailable;
 
             // An invalid labelled item gets the API message, unless the reply set the flag. An
             // invalid item without a label is told a marking code is required.
