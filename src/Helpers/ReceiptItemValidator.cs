@@ -162,9 +162,9 @@ namespace NorbeRex.Helpers
                 var mxikIsmark = mxikIsmarklist.Where(w => !string.IsNullOrEmpty(w.spic) && w.spic == item.SPIC).Select(s => (int?)s.ismark).FirstOrDefault();
                 if (!mxikIsmark.HasValue)
                 {
-                    var f = ProductsDbManager.HasMXIK(item.SPIC, item.PackageCode);
-                    mxikIsmark = f.Item2;
-                    mxikIsmarklist.Add((item.SPIC, f.Item2));
+                    var mxikInfo = ProductsDbManager.HasMXIK(item.SPIC, item.PackageCode);
+                    mxikIsmark = mxikInfo.Item2;
+                    mxikIsmarklist.Add((item.SPIC, mxikInfo.Item2));
                 }
                 
                 // Only products with ismark 1 are sent. Items with the same SPIC and PackageCode
@@ -350,20 +350,20 @@ namespace NorbeRex.Helpers
                 }
             };
 
-            var result2 = CheckMarkingCode.ValidationMarkingCode(AppSettings.Default.INN, products);
+            var validationResult = CheckMarkingCode.ValidationMarkingCode(AppSettings.Default.INN, products);
             
-            result.TasnifNotAvailable = result2.isTasnifNotAvailable;
+            result.TasnifNotAvailable = validationResult.isTasnifNotAvailable;
 
             // An invalid labelled item gets the API message, unless the reply set the flag. An
             // invalid item without a label is told a marking code is required.
-            if (!result2.isValid && !string.IsNullOrEmpty(item.Label))
+            if (!validationResult.isValid && !string.IsNullOrEmpty(item.Label))
             {
                 if (!result.TasnifNotAvailable)
                 {
-                    result.AddError($"Товар \"{item.Name}\". {result2.errorMsg}.");
+                    result.AddError($"Товар \"{item.Name}\". {validationResult.errorMsg}.");
                 }
             }
-            else if (!result2.isValid)
+            else if (!validationResult.isValid)
             {
                 result.AddError($"Товар \"{item.Name}\" требует ввода кода маркировки.");
             }
