@@ -111,42 +111,42 @@ public static class CheckMarkingCode
 
     public static string Trim(string markingCode)
     {
-        string spic = null;
+        string trimmed = null;
         switch (markingCode.Length)
         {
             case 29:
             {
-                spic = markingCode.Substring(0, 21);
+                trimmed = markingCode.Substring(0, 21);
                 break;
             }
             case 31:
             case 35:
             case 46:
             {
-                spic = markingCode.Substring(0, 25);
+                trimmed = markingCode.Substring(0, 25);
                 break;
             }
             case 37:
             case 83:
             case 84:
             {
-                spic = markingCode.Substring(0, 31);
+                trimmed = markingCode.Substring(0, 31);
                 break;
             }
             case 90:
             case 91:
             {
-                spic = markingCode.Substring(0, 31);
+                trimmed = markingCode.Substring(0, 31);
                 break;
             }
             default:
             {
-                spic = markingCode;
+                trimmed = markingCode;
                 break;
             }
         }
 
-        return spic;
+        return trimmed;
     }
 
     public static string RemoveUnicodeCharacters(string input)
@@ -195,18 +195,18 @@ public static class CheckMarkingCode
                 if (response.IsSuccessStatusCode)
                 {
                     Logger.Info($"CheckMarkingCode.ValidationmarkingCode StatusCode:{response.StatusCode}, json: {json}, result: {result}");
-                    var jsonConvert = JObject.Parse(result);
+                    var reply = JObject.Parse(result);
 
-                    if (jsonConvert?["success"] != null)
+                    if (reply?["success"] != null)
                     {
-                        if (bool.TryParse(jsonConvert["success"].ToString(), out var success) && success)
+                        if (bool.TryParse(reply["success"].ToString(), out var success) && success)
                         {
                             return (true, false, null);
                         }
                         else
                         {
-                            var reasonRu = jsonConvert["messageRu"]?.ToString();
-                            var code = jsonConvert["code"]?.ToString();
+                            var reasonRu = reply["messageRu"]?.ToString();
+                            var code = reply["code"]?.ToString();
                             var message = new StringBuilder();
 
                             if (!string.IsNullOrEmpty(reasonRu))
@@ -223,7 +223,7 @@ public static class CheckMarkingCode
                             return (false, false, message.ToString());
                         }
                     }
-                    else if (jsonConvert?["status"] != null && jsonConvert["status"].ToString() == "500")
+                    else if (reply?["status"] != null && reply["status"].ToString() == "500")
                     {
                         return (false, true, "Сервис налоговой для проверки маркировки не доступен!");
                     }
@@ -296,14 +296,14 @@ public static class CheckMarkingCode
                 if (response.IsSuccessStatusCode)
                 {
                     Logger.Info($"CheckMarkingCode.ValidationmarkingCode StatusCode:{response.StatusCode}, json: {json}, result: {result}");
-                    var jsonConvert = JObject.Parse(result);
+                    var reply = JObject.Parse(result);
 
-                    if (jsonConvert?["success"] != null)
+                    if (reply?["success"] != null)
                     {
-                        if (bool.TryParse(jsonConvert["success"].ToString(), out var success) && success)
+                        if (bool.TryParse(reply["success"].ToString(), out var success) && success)
                         {
                             var cashSaleSpiC = new Dictionary<string, int>();
-                            if (jsonConvert["data"] is JArray jArray)
+                            if (reply["data"] is JArray jArray)
                             {
                                 foreach (JToken token in jArray)
                                 {
@@ -339,8 +339,8 @@ public static class CheckMarkingCode
                         }
                         else
                         {
-                            var reasonRu = jsonConvert["reason"]?.ToString();
-                            var code = jsonConvert["code"]?.ToString();
+                            var reasonRu = reply["reason"]?.ToString();
+                            var code = reply["code"]?.ToString();
                             var message = new StringBuilder();
 
                             if (!string.IsNullOrEmpty(reasonRu))
@@ -357,7 +357,7 @@ public static class CheckMarkingCode
                             return (false, false, message.ToString(), null);
                         }
                     }
-                    else if (jsonConvert?["status"] != null && jsonConvert["status"].ToString() == "500")
+                    else if (reply?["status"] != null && reply["status"].ToString() == "500")
                     {
                         return (false, true, "Сервис налоговой для проверки маркировки не доступен!", null);
                     }
