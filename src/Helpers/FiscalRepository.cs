@@ -55,9 +55,9 @@ namespace NorbeRex.Helpers
                                 using (var cmd = new SQLiteCommand(comStr, cnn))
                                 {
                                     cmd.Parameters.AddRange(parameters.ToArray());
-                                    var reader = new SQLiteDataAdapter(cmd);
+                                    var adapter = new SQLiteDataAdapter(cmd);
                                     var tbl = new DataTable();
-                                    reader.Fill(tbl);
+                                    adapter.Fill(tbl);
 
                                     Logger.Log($"GetFiscalInfo orderId: {orderIds}, count: {tbl.Rows.Count}", LogLevel.Information);
                                     if (tbl.Rows.Count > 0)
@@ -146,9 +146,9 @@ namespace NorbeRex.Helpers
                             using (var cmd = new SQLiteCommand(comStr, cnn))
                             {
                                 cmd.Parameters.AddRange(parameters.ToArray());
-                                var reader = new SQLiteDataAdapter(cmd);
+                                var adapter = new SQLiteDataAdapter(cmd);
                                 var tbl = new DataTable();
-                                reader.Fill(tbl);
+                                adapter.Fill(tbl);
 
                                 Logger.Log($"GetFiscalInfo orderId: {orderIds}, count: {tbl.Rows.Count}", LogLevel.Information);
                                 if (tbl.Rows.Count > 0)
