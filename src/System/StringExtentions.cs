@@ -8,17 +8,17 @@ namespace System
             return new string(inputValue.Where(c => c <= sbyte.MaxValue).ToArray());
         }
 
-        public static string DeleteСharacters(this string value, int? maxCharCount = null)
+        public static string DeleteCharacters(this string value, int? maxCharCount = null)
         {
             if (!string.IsNullOrWhiteSpace(value))
             {
-                var value1 = new System.Text.StringBuilder(value);
-                value1 = value1.Replace("\"", string.Empty);
-                if (maxCharCount.HasValue && value1.Length > maxCharCount.Value)
+                var builder = new System.Text.StringBuilder(value);
+                builder = builder.Replace("\"", string.Empty);
+                if (maxCharCount.HasValue && builder.Length > maxCharCount.Value)
                 {
-                    value1 = value1.Remove(maxCharCount.Value, value1.Length - maxCharCount.Value);
+                    builder = builder.Remove(maxCharCount.Value, builder.Length - maxCharCount.Value);
                 }
-                return value1.ToString();
+                return builder.ToString();
             }
             else
             {
@@ -26,7 +26,7 @@ namespace System
             }
         }
 
-        public static string DeleteСharacters(this System.Text.StringBuilder value, int? maxCharCount = null)
+        public static string DeleteCharacters(this System.Text.StringBuilder value, int? maxCharCount = null)
         {
             if (value.Length > 0)
             {
@@ -39,7 +39,7 @@ namespace System
             return value.ToString();
         }
 
-        public static string DeleteСhars(this string value)
+        public static string DeleteChars(this string value)
         {
             return new string(value.Where(c => char.IsWhiteSpace(c) || char.IsLetterOrDigit(c) || c == '_').ToArray());
         }
