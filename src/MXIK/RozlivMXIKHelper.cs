@@ -137,12 +137,12 @@ namespace NorbeRex.MXIK
                 int errorCount = 0;
                 using (HttpClient client = new HttpClient(clientHandler))
                 {
-                    string _url = url.Replace("{tin}", AppSettings.Default.INN)
+                    string terminalUrl = url.Replace("{tin}", AppSettings.Default.INN)
                                      .Replace("{terminalId}", terminalid);
-                    Logger.Info("RozlivMXIKHelper DownloadFileAsync url:" + _url);
+                    Logger.Info("RozlivMXIKHelper DownloadFileAsync url:" + terminalUrl);
                     foreach (var item in productList)
                     {
-                        string productUrl = _url.Replace("{mxikCode}", item.SPIC);
+                        string productUrl = terminalUrl.Replace("{mxikCode}", item.SPIC);
                         try
                         {
                             var response = await client.GetAsync(productUrl);
