@@ -29,13 +29,13 @@ public partial class App : Application
     [STAThread]
     private static void Main(string[] args)
     {
-        AppDomain.CurrentDomain.ProcessExit += (s, ee) =>
+        AppDomain.CurrentDomain.ProcessExit += (s, e) =>
         {
             Logger.Info("ProcessExit event triggered");
         };
-        AppDomain.CurrentDomain.UnhandledException += (s, ee) =>
+        AppDomain.CurrentDomain.UnhandledException += (s, e) =>
         {
-            var msg = ee.ExceptionObject is Exception ex ? ex.ToString() : ee.ExceptionObject?.ToString() ?? "unknown";
+            var msg = e.ExceptionObject is Exception ex ? ex.ToString() : e.ExceptionObject?.ToString() ?? "unknown";
             Logger.Error("FATAL UnhandledException: " + msg);
         };
         try
@@ -161,7 +161,7 @@ public partial class App : Application
         if (string.IsNullOrWhiteSpace(AppSettings.Default.LocalFiscalDbPath) || !AppSettings.Default.LocalFiscalDbPath.StartsWith(appData))
         {
             var localFiscalDbPath = Path.Combine(appData, "NorbeRex", "fiscal.db");
-            var dbPath = Path.Combine(appData, "NorbeRex", "mxik.db");
+            var mxikDbPath = Path.Combine(appData, "NorbeRex", "mxik.db");
             var markingMxikDbPath = Path.Combine(appData, "NorbeRex", "marking_mxik.db");
             var markingDbPath = Path.Combine(appData, "NorbeRex", "marking.db");
             var multibankDbPath = Path.Combine(appData, "NorbeRex", "multibank.db");
@@ -169,7 +169,7 @@ public partial class App : Application
             Directory.CreateDirectory(Path.GetDirectoryName(localFiscalDbPath));
 
             AppSettings.Default.LocalFiscalDbPath = localFiscalDbPath;
-            AppSettings.Default.MXIKDbPath = dbPath;
+            AppSettings.Default.MXIKDbPath = mxikDbPath;
             AppSettings.Default.MarkingMXIKDbPath = markingMxikDbPath;
             AppSettings.Default.MarkingDbPath = markingDbPath;
             AppSettings.Default.MultibankDbPath = multibankDbPath;
