@@ -33,9 +33,9 @@ namespace NorbeRex.Windows
                 }
                 else if (AppSettings.Default.POSSystem == "iiko")
                 {
-                    using(IIKODataStorage iIKODataStorage = new IIKODataStorage())
+                    using(IIKODataStorage storage = new IIKODataStorage())
                     {
-                        var items = iIKODataStorage.GetProductModelList();
+                        var items = storage.GetProductModelList();
 
                         if (items != null)
                         {
