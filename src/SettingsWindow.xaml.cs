@@ -161,7 +161,7 @@ namespace NorbeRex
             AppSettings.Default.FiscalDbPath = txtFiscalDbPath.Text;
             AppSettings.Default.FiscalDriveApiUrl = txtFiscalUrl.Text;
             AppSettings.Default.FiscalDriveServiceBaseUrl = txtFiscalServiceUrl.Text;
-            AppSettings.Default.RkeeperRefServerUrl = txtRefServerIpPort.Text.Trim(); ;
+            AppSettings.Default.RkeeperRefServerUrl = txtRefServerIpPort.Text.Trim();
             AppSettings.Default.RkeeperRefServerLogin = txtRefServerLogin.Text.Trim();
             AppSettings.Default.RkeeperRefServerPass = txtRefServerPass.Text.Trim();
             if (cmbLang.SelectedItem is ComboBoxItem langItem)
