@@ -24,7 +24,6 @@ using MyHttpService = NorbeRex.MXIKService.MyHttpService;
 using MenuPropDataType = rkeeper.Menu.MenuPropDataType;
 using Transliter = MXIKService.Helpers.Transliter;
 using Utils = rkeeper.Helpers.Utils;
-using rkeeper_logger = rkeeper.Helpers;
 
 namespace NorbeRex.Handlers
 {
@@ -519,7 +518,7 @@ namespace NorbeRex.Handlers
                             {
                                 var item = new FiscalDriveModels.Item
                                 {
-                                    Name = rkeeper_logger.Utils.FixBrokenEncoding(xmlItem.Name),
+                                    Name = Utils.FixBrokenEncoding(xmlItem.Name),
                                     Label = CheckMarkingCode.Base64MarkingCode(xmlItem.MarkingData?.Value).qrCode,
                                     Units = 0,
                                     Price = (long)xmlItem.Value,
@@ -663,7 +662,7 @@ namespace NorbeRex.Handlers
             var fiscalItem = new FiscalDriveModels.Item
             {
                 ItemId = myItem.Id,
-                Name = rkeeper_logger.Utils.FixBrokenEncoding(myItem.Name),
+                Name = Utils.FixBrokenEncoding(myItem.Name),
                 Label = markingCode.qrCode,
                 Units = 0,
                 Price = (long)originalValue,
@@ -937,7 +936,7 @@ namespace NorbeRex.Handlers
                     {
                         return new ReceiptItem
                         {
-                            Name = rkeeper_logger.Utils.FixBrokenEncoding(xmlItem.Name),
+                            Name = Utils.FixBrokenEncoding(xmlItem.Name),
                             Barcode = xmlItem.Barcode,
                             Quantity = (xmlItem.Amount / 1000M).ToString(CultureInfo.InvariantCulture),
                             Price = xmlItem.Price.ToString(),
