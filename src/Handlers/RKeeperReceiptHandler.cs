@@ -36,8 +36,8 @@ namespace NorbeRex.Handlers
         private const int CASH = 0;
         private const int NON_CASH = 1;
         private const int NON_CASH_KORP = 2;
-        private const int ADVANCE_CACH = 3;
-        private const int ADVANCE_NON_CACH = 4;
+        private const int ADVANCE_CASH = 3;
+        private const int ADVANCE_NON_CASH = 4;
         private const int CREDIT = 5;
         private const int NON_CASH_SOCIAL = 8;
 
@@ -211,14 +211,14 @@ namespace NorbeRex.Handlers
                 var fmDriver = new FiscalDrive();
                 bool isOpenNewShift = OpenShiftIfClosed(fmDriver);
                 var errors = new StringBuilder();
-                var isContainAdvance = fiscalDocument.Receipt.Payments.PaymentList.All(a => a.TypeIndex == ADVANCE_CACH || a.TypeIndex == ADVANCE_NON_CACH);
+                var isContainAdvance = fiscalDocument.Receipt.Payments.PaymentList.All(a => a.TypeIndex == ADVANCE_CASH || a.TypeIndex == ADVANCE_NON_CASH);
                 var isContainCredit = fiscalDocument.Receipt.Payments.PaymentList.All(a => a.TypeIndex == CREDIT);
                 bool tasnifNotAvailable = false;
                 long receivedCash = fiscalDocument.Receipt.Payments.PaymentList
-                    .Where(p => p.TypeIndex == CASH || p.TypeIndex == ADVANCE_CACH || p.TypeIndex == CREDIT)
+                    .Where(p => p.TypeIndex == CASH || p.TypeIndex == ADVANCE_CASH || p.TypeIndex == CREDIT)
                     .Sum(s => s.Value);
                 long receivedCard = fiscalDocument.Receipt.Payments.PaymentList
-                    .Where(p => p.TypeIndex == NON_CASH || p.TypeIndex == NON_CASH_KORP || p.TypeIndex == NON_CASH_SOCIAL || p.TypeIndex == ADVANCE_NON_CACH)
+                    .Where(p => p.TypeIndex == NON_CASH || p.TypeIndex == NON_CASH_KORP || p.TypeIndex == NON_CASH_SOCIAL || p.TypeIndex == ADVANCE_NON_CASH)
                     .Sum(s => s.Value);
 
                 var cacheKey = $"receipt_Items_" + orderGuid;
@@ -442,10 +442,10 @@ namespace NorbeRex.Handlers
 
                     ExtraInfo? extraInfo = null;
                     long receivedCash = fiscalDocument.Receipt.Payments.PaymentList
-                        .Where(p => p.TypeIndex == CASH || p.TypeIndex == ADVANCE_CACH)
+                        .Where(p => p.TypeIndex == CASH || p.TypeIndex == ADVANCE_CASH)
                         .Sum(s => s.Value);
                     long receivedCard = fiscalDocument.Receipt.Payments.PaymentList
-                        .Where(p => p.TypeIndex == NON_CASH || p.TypeIndex == NON_CASH_KORP || p.TypeIndex == NON_CASH_SOCIAL || p.TypeIndex == ADVANCE_NON_CACH)
+                        .Where(p => p.TypeIndex == NON_CASH || p.TypeIndex == NON_CASH_KORP || p.TypeIndex == NON_CASH_SOCIAL || p.TypeIndex == ADVANCE_NON_CASH)
                         .Sum(s => s.Value);
                     
                     if (!string.IsNullOrEmpty(fiscalDocument.Receipt.Order?.Guid) && Guid.TryParse(fiscalDocument.Receipt.Order?.Guid, out orderId))
