@@ -30,7 +30,7 @@ namespace NorbeRex.Handlers
     public static class RKeeperReceiptHandler
     {
         private const string FiscalDocCacheKey = "fiscal_doc_cache_";
-        private static MenuPropDataType? pinfl;
+        private static MenuPropDataType? pinflPropDataType;
         private static bool pinflInitialized;
 
         private const int CASH = 0;
@@ -179,15 +179,15 @@ namespace NorbeRex.Handlers
                     {
                         if (!pinflInitialized)
                         {
-                            PropDataTypeManager getDataTypes = new();
-                            RKeeperReceiptHandler.pinfl = getDataTypes.List().FirstOrDefault(f => f.RKPropName == "PINFL");
+                            PropDataTypeManager propDataTypeManager = new();
+                            pinflPropDataType = propDataTypeManager.List().FirstOrDefault(f => f.RKPropName == "PINFL");
                             pinflInitialized = true;
                         }
 
-                        if (RKeeperReceiptHandler.pinfl != null)
+                        if (pinflPropDataType != null)
                         {
                             pinfl = fiscalDocument.Header?.CustomProperties?.CustomProps?
-                                .Where(f => f.Name == RKeeperReceiptHandler.pinfl.GUIDString)
+                                .Where(f => f.Name == pinflPropDataType.GUIDString)
                                 .Select(s => s.Data).FirstOrDefault();
                         }
 
