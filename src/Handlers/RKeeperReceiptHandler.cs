@@ -72,8 +72,8 @@ namespace NorbeRex.Handlers
                 doc.Save(filePath);
 
                 var serializer = new XmlSerializer(typeof(FiscalDocument));
-                using var reader2 = new StreamReader(filePath);
-                var fiscalDocument = (FiscalDocument?)serializer.Deserialize(reader2);
+                using var fileReader = new StreamReader(filePath);
+                var fiscalDocument = (FiscalDocument?)serializer.Deserialize(fileReader);
 
                 if (fiscalDocument != null)
                 {
@@ -430,12 +430,12 @@ namespace NorbeRex.Handlers
                     var globalFiscalId = fiscalDocument.LinkReceipt.GlobalFiscalId;
                     var localFiscalId = System.Net.WebUtility.HtmlDecode(globalFiscalId);
 
-                    Match termanMatch = Regex.Match(localFiscalId, @"[?&]t=([^&]+)", RegexOptions.IgnoreCase);
+                    Match terminalMatch = Regex.Match(localFiscalId, @"[?&]t=([^&]+)", RegexOptions.IgnoreCase);
                     Match receiptSeqMatch = Regex.Match(localFiscalId, @"[?&]r=([^&]+)", RegexOptions.IgnoreCase);
                     Match fiscalSignMatch = Regex.Match(localFiscalId, @"[?&]s=([^&]+)", RegexOptions.IgnoreCase);
                     Match dateTimeMatch = Regex.Match(localFiscalId, @"[?&]c=([^&]+)", RegexOptions.IgnoreCase);
 
-                    string? terminalId = termanMatch.Success ? termanMatch.Groups[1].Value.TrimEnd('"') : null;
+                    string? terminalId = terminalMatch.Success ? terminalMatch.Groups[1].Value.TrimEnd('"') : null;
                     string? receiptSeq = receiptSeqMatch.Success ? receiptSeqMatch.Groups[1].Value.TrimEnd('"') : null;
                     string? fiscalSign = fiscalSignMatch.Success ? fiscalSignMatch.Groups[1].Value.TrimEnd('"') : null;
                     string? dateTime = dateTimeMatch.Success ? dateTimeMatch.Groups[1].Value.TrimEnd('"') : null;
@@ -538,8 +538,8 @@ namespace NorbeRex.Handlers
                             }).ToList()
                         };
 
-                        var JsonStr = JsonConvert.SerializeObject(refundReceipt);
-                        Logger.Info("RKeeperReceiptHandler -> RefundReceiptJson: " + JsonStr);
+                        var jsonStr = JsonConvert.SerializeObject(refundReceipt);
+                        Logger.Info("RKeeperReceiptHandler -> RefundReceiptJson: " + jsonStr);
 
                         // Fiscal Drive
                         var fmDriver = new FiscalDrive();
@@ -555,7 +555,7 @@ namespace NorbeRex.Handlers
                                 TerminalId = fiscalResult.Result.TerminalID,
                                 DateTime = fiscalResult.Result.DateTime,
                                 OrderId = actionId,
-                                Json = JsonStr,
+                                Json = jsonStr,
                                 QRCodeURL = fiscalResult.Result.QRCodeURL,
                                 FiscalSign = fiscalResult.Result.FiscalSign,
                                 ReceiptSeq = fiscalResult.Result.ReceiptSeq,
@@ -581,16 +581,16 @@ namespace NorbeRex.Handlers
 
                             statusCode = (int)HttpStatusCode.OK;
                             fiscalResult.Result!.fiscalSn = Utils.GetSN();
-                            var obj = JObject.FromObject(refundReceipt);
+                            var receiptJObject = JObject.FromObject(refundReceipt);
                             if (refundReceipt.ExtraInfo != null)
                             {
-                                obj["ExtraInfo"]!["CardType"] = refundReceipt.ExtraInfo.CardType == 1 ? "Korporativ karta" :
+                                receiptJObject["ExtraInfo"]!["CardType"] = refundReceipt.ExtraInfo.CardType == 1 ? "Korporativ karta" :
                                     refundReceipt.ExtraInfo.CardType == 3 ? "Ijtimoiy karta" : (refundReceipt.ReceivedCard > 0) ? "Shaxsiy karta" : null;
                                 if(refundReceipt.ExtraInfo.CardType != 3)
-                                    obj["ExtraInfo"]!["CardNumber"] = null;
+                                    receiptJObject["ExtraInfo"]!["CardNumber"] = null;
                             }
 
-                            responseString = Utils.CreateHttpResponseString(true, statusCode, "", obj, fiscalResult.Result);
+                            responseString = Utils.CreateHttpResponseString(true, statusCode, "", receiptJObject, fiscalResult.Result);
                             AppSettings.Default.LastRKeeperDeletionOrRefundReceiptJson = JsonConvert.SerializeObject(fiscalResult);
                             AppSettings.Default.Save();
 
@@ -746,16 +746,16 @@ namespace NorbeRex.Handlers
                 Logger.Info("RKeeperReceiptHandler -> FiscalDriveAPI -> SendSaleReceipt actionId: " + actionId + ", soliq result success json: " + JsonConvert.SerializeObject(results.Result));
                 statusCode = (int)HttpStatusCode.OK;
                 results.Result!.fiscalSn = Utils.GetSN();
-                var obj = JObject.FromObject(fiscalReceipt);
+                var receiptJObject = JObject.FromObject(fiscalReceipt);
                 if (fiscalReceipt.ExtraInfo != null)
                 {
-                    obj["ExtraInfo"]!["CardType"] = fiscalReceipt.ExtraInfo.CardType == 1 ? "Korporativ karta" :
+                    receiptJObject["ExtraInfo"]!["CardType"] = fiscalReceipt.ExtraInfo.CardType == 1 ? "Korporativ karta" :
                     fiscalReceipt.ExtraInfo.CardType == 3 ? "Ijtimoiy karta" : fiscalReceipt.ReceivedCard > 0 ? "Shaxsiy karta" : string.Empty;
                     if (fiscalReceipt.ExtraInfo.CardType != 3)
-                        obj["ExtraInfo"]!["CardNumber"] = string.Empty;
+                        receiptJObject["ExtraInfo"]!["CardNumber"] = string.Empty;
                 }
                 
-                responseString = Utils.CreateHttpResponseString(true, statusCode, "", obj, results.Result);
+                responseString = Utils.CreateHttpResponseString(true, statusCode, "", receiptJObject, results.Result);
                 
                 QrPaymentService.SendQrIfNeeded(fiscalDocument, results.Result.QRCodeURL, results.Result.ReceiptSeq);
                 infoToMultibank = GetMultibankReceipt(3, results.Result, fiscalDocument, fiscalReceipt);
