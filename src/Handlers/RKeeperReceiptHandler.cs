@@ -371,7 +371,7 @@ namespace NorbeRex.Handlers
                     bool extraInfoSet = false;
                     if (!string.IsNullOrEmpty(orderGuid))
                     {
-                        string customPropKey = $"ExtraInfoHandler{orderGuid}";
+                        string customPropKey = ExtraInfoHandler.CACHE_KEY + orderGuid;
                         ExtraInfo? customProp;
                         if (MyHttpService.MemoryCache.TryGetValue(customPropKey, out customProp))
                         {
