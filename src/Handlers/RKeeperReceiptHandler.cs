@@ -932,32 +932,32 @@ namespace NorbeRex.Handlers
                         Name = MainWindow.GetAppName(),
                         Url = MainWindow.GetAppUrl()
                     }),
-                    Items = fiscalReceipt.Items.Select(xmlItem =>
+                    Items = fiscalReceipt.Items.Select(item =>
                     {
                         return new ReceiptItem
                         {
-                            Name = Utils.FixBrokenEncoding(xmlItem.Name),
-                            Barcode = xmlItem.Barcode,
-                            Quantity = (xmlItem.Amount / 1000M).ToString(CultureInfo.InvariantCulture),
-                            Price = xmlItem.Price.ToString(),
-                            Amount = xmlItem.Amount.ToString(),
-                            PerVat = xmlItem.VATPercent.ToString(),
-                            Vat = xmlItem.VAT.ToString(),
+                            Name = Utils.FixBrokenEncoding(item.Name),
+                            Barcode = item.Barcode,
+                            Quantity = (item.Amount / 1000M).ToString(CultureInfo.InvariantCulture),
+                            Price = item.Price.ToString(),
+                            Amount = item.Amount.ToString(),
+                            PerVat = item.VATPercent.ToString(),
+                            Vat = item.VAT.ToString(),
                             Returned = 0,
-                            Discount = xmlItem.Discount,
+                            Discount = item.Discount,
                             DiscountPer = 0,
                             Mark = false,
                             CommitentTin = null,
-                            ClassifierClassCode = xmlItem.SPIC ?? "",
-                            Label = xmlItem.Label,
-                            VatPercent = xmlItem.VATPercent,
+                            ClassifierClassCode = item.SPIC ?? "",
+                            Label = item.Label,
+                            VatPercent = item.VATPercent,
                             IsFavourite = false,
                             PriceSetCashbox = false,
                             OwnerType = 0,
-                            ProductLabel = xmlItem.Label,
-                            ProductPackage = xmlItem.PackageCode,
+                            ProductLabel = item.Label,
+                            ProductPackage = item.PackageCode,
                             ProductPackageName = "",
-                            ProductId = xmlItem.ItemId,
+                            ProductId = item.ItemId,
                             ProductExternalId = null
                         };
                     }).ToList()
