@@ -193,12 +193,12 @@ namespace NorbeRex.Handlers
                                     // сделаем коллбек для Нукуса. Был баг 215-та ошибка при отправке чека. Кэш если в течение 10 секунд вызван метод GetInfo
                                     // реальный серийный номер generic И tasnif МОЖНО получить только через GetInfo, т.к. на методах продажу надо свой, при закрытии свой
                                     // каждый метод кэшируется и используется кэш из предыдцщего вызова. МОЖЕТ УСТАРЕТЬ И ВОЗНИКНУТЬ ПРОБЛЕМА. ЛУЧШЕ ВСЕГДА ДЕРГАТЬ GetInfo
-                                    string cacheKeyGetInfo = $"Api.GetZReportInfoByNumber{numberRawValue}";
+                                    string cacheKey = $"Api.GetZReportInfoByNumber{numberRawValue}";
 
                                     var number = Convert.ToInt32(numberRawValue);
                                     Logger.Info($"RequestHandler -> Api.GetZReportInfoByNumber -> Number: {number}");
 
-                                    if (!MyHttpService.MemoryCache.TryGetValue(cacheKeyGetInfo, out ResultModel<GetZReportInfoResultModel> result))
+                                    if (!MyHttpService.MemoryCache.TryGetValue(cacheKey, out ResultModel<GetZReportInfoResultModel> result))
                                     {
                                         if (number > 0)
                                         {
@@ -208,7 +208,7 @@ namespace NorbeRex.Handlers
                                         {
                                             result = await fiscalDrive.GetZReportInfo(number).ConfigureAwait(false);
                                         }
-                                        MyHttpService.MemoryCache.Set(cacheKeyGetInfo, result, TimeSpan.FromSeconds(10));
+                                        MyHttpService.MemoryCache.Set(cacheKey, result, TimeSpan.FromSeconds(10));
                                     }
 
                                     if (result.Result != null)
@@ -389,17 +389,17 @@ namespace NorbeRex.Handlers
                                             // идемпотентность — один orderId (UUID) = одна фискализация.
                                             // Если в чеке orderId не пришел, используем временный guid — это пока не все клиенты передают orderId
 
-                                            string cacheKeyGetInfo = !string.IsNullOrEmpty(fiscalReceipt.OrderId)
+                                            string orderId = !string.IsNullOrEmpty(fiscalReceipt.OrderId)
                                                 ? fiscalReceipt.OrderId
                                                 : System.Guid.NewGuid().ToString();
 
                                             // быстрый дубликат от клиента — вернем сохраненный чек, фискальник не трогаем
                                             if (!string.IsNullOrEmpty(fiscalReceipt.OrderId))
                                             {
-                                                var saved = Dbs.FiscalDbManager.GetFiscalizedOrder(cacheKeyGetInfo);
+                                                var saved = Dbs.FiscalDbManager.GetFiscalizedOrder(orderId);
                                                 if (saved != null)
                                                 {
-                                                    Logger.Info($"RequestHandler -> Api.SendSaleReceipt -> orderId: {cacheKeyGetInfo} уже фискализирован, возвращаем сохранённый результат");
+                                                    Logger.Info($"RequestHandler -> Api.SendSaleReceipt -> orderId: {orderId} уже фискализирован, возвращаем сохранённый результат");
 
                                                     var savedSaleCached = new FiscalReceiptDataResultModel
                                                     {
@@ -462,7 +462,7 @@ namespace NorbeRex.Handlers
                                                     AppletVersion = result.Result.AppletVersion,
                                                     TerminalId = result.Result.TerminalID,
                                                     DateTime = result.Result.DateTime,
-                                                    OrderId = cacheKeyGetInfo,
+                                                    OrderId = orderId,
                                                     Json = receiptJson,
                                                     QRCodeURL = result.Result.QRCodeURL,
                                                     FiscalSign = result.Result.FiscalSign,
@@ -482,11 +482,11 @@ namespace NorbeRex.Handlers
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        Logger.Error(ex, $"RequestHandler -> SendRefundReceipt -> MarkingDbManager.Remove error actionId: {cacheKeyGetInfo}");
+                                                        Logger.Error(ex, $"RequestHandler -> SendRefundReceipt -> MarkingDbManager.Remove error actionId: {orderId}");
                                                     }
                                                 }
 
-                                                Logger.Info($"RequestHandler SendSaleReceipt actionId: {cacheKeyGetInfo}, soliq result success json: {JsonConvert.SerializeObject(result.Result)}");
+                                                Logger.Info($"RequestHandler SendSaleReceipt actionId: {orderId}, soliq result success json: {JsonConvert.SerializeObject(result.Result)}");
                                                 statusCode = 200;
                                                 result.Result.fiscalSn = Utils.GetSN();
                                                 responseString = Utils.CreateHttpResponseString(true, statusCode, "", result.Result, jsonRpcRequest.JsonRpc, jsonRpcRequest.Id);
@@ -563,17 +563,17 @@ namespace NorbeRex.Handlers
                                         }
                                     }
 
-                                    string cacheKeyGetInfo = refundReceipt?.OrderId;
+                                    string orderId = refundReceipt?.OrderId;
                                     if (string.IsNullOrEmpty(refundReceipt.RefundInfo?.FiscalSign))
                                     {
                                         // иногда возврат идет только по ID без RefundInfo
-                                        if (string.IsNullOrEmpty(cacheKeyGetInfo))
+                                        if (string.IsNullOrEmpty(orderId))
                                         {
                                             statusCode = 400;
                                             responseString = Utils.CreateHttpResponseString(false, statusCode, "Метод - " + jsonRpcRequest.Method + ". Нет ключа «RefundInfo» в «params Receipt» и ключ «OrderId» пустой", null, jsonRpcRequest.JsonRpc, jsonRpcRequest.Id);
                                             break;
                                         }
-                                        var saleFiscalizedOrder = Dbs.FiscalDbManager.GetFiscalizedOrder(cacheKeyGetInfo);
+                                        var saleFiscalizedOrder = Dbs.FiscalDbManager.GetFiscalizedOrder(orderId);
                                         if (saleFiscalizedOrder == null)
                                         {
                                             statusCode = 400;
@@ -607,9 +607,9 @@ namespace NorbeRex.Handlers
                                         if (result.Error == null)
                                         {
                                             // в случае если нет orderId нужно сгенерировать новый id
-                                            if (string.IsNullOrEmpty(cacheKeyGetInfo))
+                                            if (string.IsNullOrEmpty(orderId))
                                             {
-                                                cacheKeyGetInfo = System.Guid.NewGuid().ToString();
+                                                orderId = System.Guid.NewGuid().ToString();
                                             }
                                             Dbs.FiscalDbManager.Insert(new FiscalizedOrder()
                                             {
@@ -617,7 +617,7 @@ namespace NorbeRex.Handlers
                                                 AppletVersion = result.Result.AppletVersion,
                                                 TerminalId = result.Result.TerminalID,
                                                 DateTime = result.Result.DateTime,
-                                                OrderId = cacheKeyGetInfo,
+                                                OrderId = orderId,
                                                 Json = receiptJson,
                                                 QRCodeURL = result.Result.QRCodeURL,
                                                 FiscalSign = result.Result.FiscalSign,
@@ -638,11 +638,11 @@ namespace NorbeRex.Handlers
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    Logger.Error(ex, $"RequestHandler -> SendRefundReceipt -> MarkingDbManager.Remove error actionId: {cacheKeyGetInfo}");
+                                                    Logger.Error(ex, $"RequestHandler -> SendRefundReceipt -> MarkingDbManager.Remove error actionId: {orderId}");
                                                 }
                                             }
 
-                                            Logger.Info($"RequestHandler SendRefundReceipt actionId: {cacheKeyGetInfo}, soliq result success json: {JsonConvert.SerializeObject(result.Result)}");
+                                            Logger.Info($"RequestHandler SendRefundReceipt actionId: {orderId}, soliq result success json: {JsonConvert.SerializeObject(result.Result)}");
                                             statusCode = 200;
                                             result.Result.fiscalSn = Utils.GetSN();
                                             responseString = Utils.CreateHttpResponseString(true, statusCode, "", result.Result, jsonRpcRequest.JsonRpc, jsonRpcRequest.Id);
