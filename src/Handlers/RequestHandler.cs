@@ -1061,11 +1061,11 @@ namespace NorbeRex.Handlers
 
                 // normalize fiscalResult.DateTime
                 string[] formats = { "yyyyMMddHHmmss", "yyyy-MM-dd HH:mm:ss" };
-                var normalizedTime = DateTime.TryParseExact(fiscalResult.DateTime, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedTime);
-                var fiscalResultdDateTime = fiscalResult.DateTime;
-                if (normalizedTime)
+                var isParsed = DateTime.TryParseExact(fiscalResult.DateTime, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedTime);
+                var fiscalResultDateTime = fiscalResult.DateTime;
+                if (isParsed)
                 {
-                    fiscalResultdDateTime = parsedTime.ToString("yyyy-MM-dd HH:mm:ss"); 
+                    fiscalResultDateTime = parsedTime.ToString("yyyy-MM-dd HH:mm:ss"); 
                 }
 
                 multibankReceipt = new MultibankApiService.MultibankReceipt()
@@ -1074,8 +1074,8 @@ namespace NorbeRex.Handlers
                     ContragentName = contragentsResponse != null ? contragentsResponse.mailbox_contragent_name : "",
                     TradepointName = contragentsResponse != null ? contragentsResponse.tradepoint_name : "",
                     TradepointAddress = contragentsResponse != null ? contragentsResponse.tradepoint_address : "",
-                    ReceiptGnkTime = fiscalResultdDateTime,
-                    ReceiptGnkDatetime = fiscalResultdDateTime,
+                    ReceiptGnkTime = fiscalResultDateTime,
+                    ReceiptGnkDatetime = fiscalResultDateTime,
                     ReceiptTin = fiscalReceipt.ExtraInfo != null ? fiscalReceipt.ExtraInfo.TIN : "",
                     ReceiptCashierName = contragentsResponse != null ? contragentsResponse.name : "", // Ответственное лицо
                     ReceiptSum = fiscalReceipt.ReceivedCash + fiscalReceipt.ReceivedCard,
@@ -1163,11 +1163,11 @@ namespace NorbeRex.Handlers
 
                 // normalize fiscalResult.DateTime
                 string[] formats = { "yyyyMMddHHmmss", "yyyy-MM-dd HH:mm:ss" };
-                var normalizedTime = DateTime.TryParseExact(fiscalResult.DateTime, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedTime);
-                var fiscalResultdDateTime = fiscalResult.DateTime;
-                if (normalizedTime)
+                var isParsed = DateTime.TryParseExact(fiscalResult.DateTime, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedTime);
+                var fiscalResultDateTime = fiscalResult.DateTime;
+                if (isParsed)
                 {
-                    fiscalResultdDateTime = parsedTime.ToString("yyyy-MM-dd HH:mm:ss"); 
+                    fiscalResultDateTime = parsedTime.ToString("yyyy-MM-dd HH:mm:ss"); 
                 }
                 
                 multibankReceipt = new MultibankApiService.MultibankReceipt()
@@ -1176,8 +1176,8 @@ namespace NorbeRex.Handlers
                     ContragentName = contragentsResponse != null ? contragentsResponse.mailbox_contragent_name : "",
                     TradepointName = contragentsResponse != null ? contragentsResponse.tradepoint_name : "",
                     TradepointAddress = contragentsResponse != null ? contragentsResponse.tradepoint_address : "",
-                    ReceiptGnkTime = fiscalResultdDateTime,
-                    ReceiptGnkDatetime = fiscalResultdDateTime,
+                    ReceiptGnkTime = fiscalResultDateTime,
+                    ReceiptGnkDatetime = fiscalResultDateTime,
                     ReceiptTin = refundReceipt.ExtraInfo != null ? refundReceipt.ExtraInfo.TIN : "",
                     ReceiptCashierName = contragentsResponse != null ? contragentsResponse.name : "", // Ответственное лицо
                     ReceiptSum = refundReceipt.ReceivedCash + refundReceipt.ReceivedCard,
