@@ -21,7 +21,7 @@ namespace NorbeRex.Handlers
             try
             {
                 string body;
-                // 1. Read	the XML body
+                // Read the XML body
                 using (Stream stream = request.InputStream)
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
                 {
@@ -33,11 +33,11 @@ namespace NorbeRex.Handlers
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(filePath, body);
 
-                // 2. Parse it as XML
-                //    Body example: root element containing <Parameters> with <LATITUDE>, <LONGITUDE>.
+                // Parse it as XML
+                // Body example: root element containing <Parameters> with <LATITUDE>, <LONGITUDE>.
                 XDocument xdoc = XDocument.Parse(body);
 
-                // 3. Extract LATITUDE, LONGITUDE values
+                // Extract LATITUDE, LONGITUDE values
                 string latValue = xdoc
                     .Root?.Element("Parameters")
                     ?.Element("LATITUDE")
@@ -53,7 +53,7 @@ namespace NorbeRex.Handlers
                     ?.Element("TAX_VALUE")
                     ?.Value;
                 
-                // 4. MarkUpGoods Params
+                // MarkUpGoods Params
                 
                 AppSettings.Default.MARKUP_NAME = xdoc
                     .Root?.Element("Parameters")
@@ -75,7 +75,7 @@ namespace NorbeRex.Handlers
                     ?.Element("MARKUP_OWNER_TYPE")
                     ?.Value;
                 
-                // 5. Payme Delivery Service
+                // Payme Delivery Service
                 
                 AppSettings.Default.PAYME_DELIVERY_X_AUTH = xdoc
                     .Root?.Element("Parameters")
@@ -144,12 +144,12 @@ namespace NorbeRex.Handlers
                 }
                 
                 
-                // 6. Save the new settings to disk
+                // Save the new settings to disk
                 AppSettings.Default.Save();
 
 
 
-                // 7. Build a JSON response
+                // Build a JSON response
                 statusCode = 200;
                 jsonResponse = Utils.CreateHttpResponseString(
                     true,
