@@ -57,7 +57,7 @@ namespace NorbeRex.Printers
             // Totals are accumulated from each printed row's rounded values rather than read from
             // the order.
             decimal sumAmount = 0;
-            decimal sum_VAT = 0;
+            decimal sumVat = 0;
 
             var legalName = AppSettings.Default.LegalName ?? "";
             var storeAddress = (AppSettings.Default.Address ?? "").Trim();
@@ -113,7 +113,7 @@ namespace NorbeRex.Printers
                     decimal iVAT = Math.Round(item.VAT / 100M, 2);
 
                     sumAmount += iSum;
-                    sum_VAT += iVAT;
+                    sumVat += iVAT;
 
                     // Amount is in thousandths, so 1500 gives 1.5. It is printed with invariant
                     // culture, so the decimal mark is always a dot.
@@ -214,7 +214,7 @@ namespace NorbeRex.Printers
 
             _w.Line(Pair(
                 "Sh.J. jami QQS",
-                sum_VAT.ToString("0.##", CultureInfo.InvariantCulture)));
+                sumVat.ToString("0.##", CultureInfo.InvariantCulture)));
 
             _w.Separator(_widthChars);
 
@@ -239,7 +239,7 @@ namespace NorbeRex.Printers
             {
                 // This block runs only for signed orders, so an unsigned receipt omits the fiscal
                 // lines and the QR entirely.
-                string SerialNumber = global::rkeeper.Helpers.Utils.GetSN();
+                string serialNumber = global::rkeeper.Helpers.Utils.GetSN();
 
                 _w.Line("");
                 _w.Bold(true);
@@ -248,7 +248,7 @@ namespace NorbeRex.Printers
 
                 _w.Line(Pair("Check raqami:", order.ReceiptSeq));
                 _w.Line(Pair("FM raqami:", order.TerminalId));
-                _w.Line(Pair("Virtual kassa S/R:", SerialNumber));
+                _w.Line(Pair("Virtual kassa S/R:", serialNumber));
                 _w.Line(Pair("Fiskal belgi:", order.FiscalSign));
 
                 // QR ni ESC/POS orqali chiqaramiz
