@@ -80,7 +80,7 @@ namespace NorbeRex.Handlers
                         }
                         else if (!string.IsNullOrEmpty(item.Label) && !checkMarkingCodeError)
                         {
-                            var prd = new[]
+                            var markingCodeProducts = new[]
                             {
                                 new ValidationMarkingCodeProductModel
                                 {
@@ -91,7 +91,7 @@ namespace NorbeRex.Handlers
                                 }
                             };
                             string msgInTranslit = null;
-                            (item.IsOwnedBy, checkMarkingCodeError, msgInTranslit) = CheckMarkingCode.ValidationMarkingCode(AppSettings.Default.INN, prd);
+                            (item.IsOwnedBy, checkMarkingCodeError, msgInTranslit) = CheckMarkingCode.ValidationMarkingCode(AppSettings.Default.INN, markingCodeProducts);
 
                             if (!checkMarkingCodeError && !item.IsOwnedBy && !string.IsNullOrEmpty(msgInTranslit))
                             {
