@@ -428,12 +428,12 @@ namespace NorbeRex.Handlers
                 {
                     Guid orderId = Guid.Empty;
                     var globalFiscalId = fiscalDocument.LinkReceipt.GlobalFiscalId;
-                    var localFiscalId = System.Net.WebUtility.HtmlDecode(globalFiscalId);
+                    var decodedFiscalId = System.Net.WebUtility.HtmlDecode(globalFiscalId);
 
-                    Match terminalMatch = Regex.Match(localFiscalId, @"[?&]t=([^&]+)", RegexOptions.IgnoreCase);
-                    Match receiptSeqMatch = Regex.Match(localFiscalId, @"[?&]r=([^&]+)", RegexOptions.IgnoreCase);
-                    Match fiscalSignMatch = Regex.Match(localFiscalId, @"[?&]s=([^&]+)", RegexOptions.IgnoreCase);
-                    Match dateTimeMatch = Regex.Match(localFiscalId, @"[?&]c=([^&]+)", RegexOptions.IgnoreCase);
+                    Match terminalMatch = Regex.Match(decodedFiscalId, @"[?&]t=([^&]+)", RegexOptions.IgnoreCase);
+                    Match receiptSeqMatch = Regex.Match(decodedFiscalId, @"[?&]r=([^&]+)", RegexOptions.IgnoreCase);
+                    Match fiscalSignMatch = Regex.Match(decodedFiscalId, @"[?&]s=([^&]+)", RegexOptions.IgnoreCase);
+                    Match dateTimeMatch = Regex.Match(decodedFiscalId, @"[?&]c=([^&]+)", RegexOptions.IgnoreCase);
 
                     string? terminalId = terminalMatch.Success ? terminalMatch.Groups[1].Value.TrimEnd('"') : null;
                     string? receiptSeq = receiptSeqMatch.Success ? receiptSeqMatch.Groups[1].Value.TrimEnd('"') : null;
