@@ -78,23 +78,23 @@ namespace NorbeRex.FiscalDriveModels
         public async Task<string> GetFiscalFactoryId()
         {
             string factoryId = "";
-            var fiFactorySernumberModels = (await ListFiscalDrives()).Result?.Select(s => s.FactoryID).ToArray();
+            var factoryIDs = (await ListFiscalDrives()).Result?.Select(s => s.FactoryID).ToArray();
 
-            if (fiFactorySernumberModels != null && fiFactorySernumberModels.Length > 0) {
+            if (factoryIDs != null && factoryIDs.Length > 0) {
                 if (!String.IsNullOrEmpty(AppSettings.Default.FiscalFactoryId))
                 {
-                    if (fiFactorySernumberModels.Contains(AppSettings.Default.FiscalFactoryId))
+                    if (factoryIDs.Contains(AppSettings.Default.FiscalFactoryId))
                     {
                         factoryId = AppSettings.Default.FiscalFactoryId; 
                     }
                     else
                     {
-                        factoryId = fiFactorySernumberModels[0];
+                        factoryId = factoryIDs[0];
                     }
                 }
                 else
                 {
-                    factoryId = fiFactorySernumberModels[0];
+                    factoryId = factoryIDs[0];
                 }
             }
 
@@ -123,7 +123,7 @@ namespace NorbeRex.FiscalDriveModels
                     statusCodeInt = (int) response.StatusCode;
                     Logger.Info($"FiscalDriveService -> GetInfo -> Status Code: {statusCodeInt}");
                     Logger.Info($"FiscalDriveService -> GetInfo -> Response Content: {content}");
-                    var TerminalStatus = await GetFiscalMemoryInfo();
+                    var terminalStatus = await GetFiscalMemoryInfo();
 
 
                     getInfoResult = new ResultModel<GetInfoResultModel>()
@@ -137,10 +137,10 @@ namespace NorbeRex.FiscalDriveModels
                             AvailableDeselectMemory = info.MemoryInfo?.AvailableDeselectMemory ?? 0,
                             CurrentTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                             ZReportMaxCount = 800,
-                            ReceiptCount = (TerminalStatus != null) ? TerminalStatus.ReceiptsCount : -1,
-                            CurrentReceiptSeq = (TerminalStatus != null) ? TerminalStatus.ReceiptSeq.ToString() : "-1",
+                            ReceiptCount = (terminalStatus != null) ? terminalStatus.ReceiptsCount : -1,
+                            CurrentReceiptSeq = (terminalStatus != null) ? terminalStatus.ReceiptSeq.ToString() : "-1",
                             ReceiptMaxCount = 600,
-                            ZReportCount = (TerminalStatus != null) ? TerminalStatus.ZReportsCount : -1,
+                            ZReportCount = (terminalStatus != null) ? terminalStatus.ZReportsCount : -1,
                             Locked = info.Locked,
                             fiscalSn = Utils.GetSN()
                         },
@@ -483,7 +483,7 @@ namespace NorbeRex.FiscalDriveModels
         }
         
         public async Task<ResultModel<FiscalReceiptDataResultModel>> SendReceipt(Receipt receipt) {
-            ResultModel<FiscalReceiptDataResultModel> _result = new ResultModel<FiscalReceiptDataResultModel>()
+            ResultModel<FiscalReceiptDataResultModel> result = new ResultModel<FiscalReceiptDataResultModel>()
             {
                 Error = new JsonRpcResponseErrorModel()
                 {
@@ -571,7 +571,7 @@ namespace NorbeRex.FiscalDriveModels
                         fiscalReceiptDataResultModel.DateTime = fiscalReceiptDataResultModel.DateTime.Replace("-", "").Replace(" ", "").Replace(":", "");
                         Logger.Info($"FiscalDriveService -> SendReceipt -> FiscalReceiptDataResult: {JsonConvert.SerializeObject(fiscalReceiptDataResultModel)}");
                         
-                        _result = new ResultModel<FiscalReceiptDataResultModel>()
+                        result = new ResultModel<FiscalReceiptDataResultModel>()
                         {
                             Result = fiscalReceiptDataResultModel,
                             Error = null
@@ -592,7 +592,7 @@ namespace NorbeRex.FiscalDriveModels
                         }
 
                         // return result
-                        _result = new ResultModel<FiscalReceiptDataResultModel>()
+                        result = new ResultModel<FiscalReceiptDataResultModel>()
                         {
                             Result = null,
                             Error = new JsonRpcResponseErrorModel()
@@ -608,7 +608,7 @@ namespace NorbeRex.FiscalDriveModels
             catch(Exception ex)
             {
                 Logger.Error(ex, "FiscalDriveService -> SendReceipt");
-                _result = new ResultModel<FiscalReceiptDataResultModel>()
+                result = new ResultModel<FiscalReceiptDataResultModel>()
                 {
                     Result = null,
                     Error = new JsonRpcResponseErrorModel()
@@ -620,7 +620,7 @@ namespace NorbeRex.FiscalDriveModels
                 };
             }
             
-            return _result;
+            return result;
         }
 
 
