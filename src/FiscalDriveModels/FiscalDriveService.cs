@@ -280,8 +280,7 @@ namespace NorbeRex.FiscalDriveModels
                             }
                             
                             // Deserialize the response content into shiftSummary
-                            var temp = JsonConvert.DeserializeObject<ShiftSummary>(responseContent);
-                            shiftSummary = temp;
+                            shiftSummary = JsonConvert.DeserializeObject<ShiftSummary>(responseContent);
                             
                             return new ResultModel<GetZReportInfoResultModel>
                             {
@@ -497,7 +496,7 @@ namespace NorbeRex.FiscalDriveModels
             {
                 if (!string.IsNullOrEmpty(_factoryID))
                 {
-                    // Issue 1 Get Unique Transaction ID (TXID)
+                    // Get Unique Transaction ID (TXID)
                     var url = AppSettings.Default.FiscalDriveServiceBaseUrl + "/FiscalDrive/Receipt/GetTXID/" + _factoryID;
                     Logger.Info("FiscalDriveService -> SendReceipt -> GetTXID -> URL: " + url);
 
@@ -514,14 +513,14 @@ namespace NorbeRex.FiscalDriveModels
                     
                     Logger.Info($"FiscalDriveService -> SendReceipt -> GetTXID -> StatusCode: {response.StatusCode}, Response: {contentGetTxid}");
                
-                    // the issue Issue 1 Get Unique Transaction ID (TXID) return as text/plain not json format when error so the response return as string not as json object.
+                    // Get Unique Transaction ID (TXID) returns text/plain, not json, on error, so the response is read as a string, not as a json object.
                     if (response.IsSuccessStatusCode)
                     {
 
                         int txid = int.Parse(contentGetTxid);
                         
                         
-                        // Issue 2 Send content TXID
+                        // Send content TXID
                         url = AppSettings.Default.FiscalDriveServiceBaseUrl + "/FiscalDrive/Receipt/RegisterTXID/" + _factoryID;
                         Logger.Info("FiscalDriveService -> SendReceipt -> RegisterTXID -> URL: " + url);
                         
