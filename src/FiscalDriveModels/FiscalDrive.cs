@@ -343,8 +343,7 @@ namespace NorbeRex.FiscalDriveModels
 
             if (this.useFMVersion0400)
             {
-                var result = await new FiscalDriveService(_factoryID).StateSync();
-                return result;
+                return await new FiscalDriveService(_factoryID).StateSync();
             }
 
             return null;
@@ -361,13 +360,11 @@ namespace NorbeRex.FiscalDriveModels
 
             if (!this.useFMVersion0400)
             {
-                var resultAPI = await new FiscalDriveAPI(_factoryID).SendReceipt();
-                return resultAPI;
+                return await new FiscalDriveAPI(_factoryID).SendReceipt();
             }
             else
             {
-                var svcResult = await new FiscalDriveService(_factoryID).SyncReceipts();
-                return svcResult;
+                return await new FiscalDriveService(_factoryID).SyncReceipts();
             }
         }
         #endregion
@@ -382,8 +379,7 @@ namespace NorbeRex.FiscalDriveModels
 
             if (!this.useFMVersion0400)
             {
-                var resultAPI = await new FiscalDriveAPI(_factoryID).ResendUnsent();
-                return resultAPI;
+                return await new FiscalDriveAPI(_factoryID).ResendUnsent();
             }
             else
             {
@@ -574,8 +570,7 @@ namespace NorbeRex.FiscalDriveModels
 
             if (!this.useFMVersion0400)
             {
-                var resultAPI = await new FiscalDriveAPI(_factoryID).GetLastRegisteredReceipt();
-                return resultAPI;
+                return await new FiscalDriveAPI(_factoryID).GetLastRegisteredReceipt();
             }
 
             return null;
