@@ -249,24 +249,24 @@ namespace NorbeRex.FiscalDriveModels
         {
             try
             {
-                JsonRpcRequestModel<T> poco = new JsonRpcRequestModel<T>();
-                poco.Method = method;
-                poco.Id = JsonRpcRequestIdHelper.Get();
-                poco.Params = param;
+                JsonRpcRequestModel<T> request = new JsonRpcRequestModel<T>();
+                request.Method = method;
+                request.Id = JsonRpcRequestIdHelper.Get();
+                request.Params = param;
 
                 JsonRpcResponseModel<R> response = null;
 
-                string pocoJSON = Newtonsoft.Json.JsonConvert.SerializeObject(poco);
-                StringContent content = new StringContent(pocoJSON, Encoding.UTF8, "application/json");
+                string requestJson = Newtonsoft.Json.JsonConvert.SerializeObject(request);
+                StringContent content = new StringContent(requestJson, Encoding.UTF8, "application/json");
 
-                using (HttpClient _httpClient = new HttpClient())
+                using (HttpClient httpClient = new HttpClient())
                 {
                     // Для локальных запросов используем короткий таймаут
                     // Для внешних серверов используем дефолтный (30 сек)
-                    _httpClient.Timeout = TimeSpan.FromSeconds(this.timeout);
-                    var httpResponse = await _httpClient.PostAsync(this.url, content);
-                    var str = await httpResponse.Content.ReadAsStringAsync();
-                    response = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonRpcResponseModel<R>>(str);
+                    httpClient.Timeout = TimeSpan.FromSeconds(this.timeout);
+                    var httpResponse = await httpClient.PostAsync(this.url, content);
+                    var responseJson = await httpResponse.Content.ReadAsStringAsync();
+                    response = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonRpcResponseModel<R>>(responseJson);
                 }
 
                 return new ResultModel<R>
