@@ -176,22 +176,22 @@ INSERT OR REPLACE INTO FiscalizedOrders (
     @QRReceiptUUID, @ReceiptExternalId, @Json, @IsSended
 );", conn))
                 {
-                    cmd.Parameters.AddWithValue("@Method", (object?)order.Method);
-                    cmd.Parameters.AddWithValue("@AppletVersion", (object?)order.AppletVersion);
-                    cmd.Parameters.AddWithValue("@TerminalId", (object?)order.TerminalId);
-                    cmd.Parameters.AddWithValue("@ReceiptSeq", (object?)order.ReceiptSeq);
-                    cmd.Parameters.AddWithValue("@FiscalSign", (object?)order.FiscalSign);
-                    cmd.Parameters.AddWithValue("@DateTime", (object?)order.DateTime);
-                    cmd.Parameters.AddWithValue("@QRCodeURL", (object?)order.QRCodeURL);
+                    cmd.Parameters.AddWithValue("@Method", order.Method);
+                    cmd.Parameters.AddWithValue("@AppletVersion", order.AppletVersion);
+                    cmd.Parameters.AddWithValue("@TerminalId", order.TerminalId);
+                    cmd.Parameters.AddWithValue("@ReceiptSeq", order.ReceiptSeq);
+                    cmd.Parameters.AddWithValue("@FiscalSign", order.FiscalSign);
+                    cmd.Parameters.AddWithValue("@DateTime", order.DateTime);
+                    cmd.Parameters.AddWithValue("@QRCodeURL", order.QRCodeURL);
                     cmd.Parameters.AddWithValue("@QRPaymentProvider", (object?)order.QRPaymentProvider ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Phone", (object?)order.Phone);
-                    cmd.Parameters.AddWithValue("@QRPaymentID", (object?)order.QRPaymentID);
+                    cmd.Parameters.AddWithValue("@Phone", order.Phone);
+                    cmd.Parameters.AddWithValue("@QRPaymentID", order.QRPaymentID);
                     cmd.Parameters.AddWithValue("@OrderId", order.OrderId);
                     cmd.Parameters.AddWithValue("@IsRefund", order.IsRefund ? 1 : 0);
                     cmd.Parameters.AddWithValue("@Sum", order.Sum);
-                    cmd.Parameters.AddWithValue("@QRReceiptUUID", (object?)order.QRReceiptUUID);
+                    cmd.Parameters.AddWithValue("@QRReceiptUUID", order.QRReceiptUUID);
                     cmd.Parameters.AddWithValue("@ReceiptExternalId", (object?)order.ReceiptExternalId ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Json", (object?)order.Json);
+                    cmd.Parameters.AddWithValue("@Json", order.Json);
                     cmd.Parameters.AddWithValue("@IsSended", order.IsSended ? 1 : 0);
                     cmd.ExecuteNonQuery();
                 }
