@@ -185,7 +185,7 @@ namespace NorbeRex.Dbs
                                     // Columns are read by position, which matches the CREATE TABLE
                                     // order because the query selects *.
                                     string productId = reader.GetString(0);
-                                    string mXIKCode = reader.GetString(1);
+                                    string mxikCode = reader.GetString(1);
                                     // PackageCode and Unit are nullable columns, so DBNull becomes
                                     // null here.
                                     string packageCode = reader.GetValue(2) == DBNull.Value ? null : reader.GetString(2);
@@ -196,7 +196,7 @@ namespace NorbeRex.Dbs
                                     DateTime updateAt = reader.GetDateTime(5);
                                     // Permitted is true only when the stored value is 1, matching
                                     // the 1 or 0 that the inserts write.
-                                    var item = new DraftMXIKModel { ProductId = productId, MXIKCode = mXIKCode, PackageCode = packageCode, Permitted = permitted == 1, Unit = unit, UpdateAt = updateAt };
+                                    var item = new DraftMXIKModel { ProductId = productId, MXIKCode = mxikCode, PackageCode = packageCode, Permitted = permitted == 1, Unit = unit, UpdateAt = updateAt };
 
                                     list.Add(item);
                                 }
