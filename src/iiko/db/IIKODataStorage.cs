@@ -224,11 +224,11 @@ namespace NorbeRex.iiko.db
                         bool isMarked = false;
                         if (product.OuterEconomicActivityNomenclatureCode.HasValue)
                         {
-                            var ocenGuid = product.OuterEconomicActivityNomenclatureCode.Value;
+                            var nomenclatureCodeId = product.OuterEconomicActivityNomenclatureCode.Value;
 
-                            if (!markCache.TryGetValue(ocenGuid, out isMarked))
+                            if (!markCache.TryGetValue(nomenclatureCodeId, out isMarked))
                             {
-                                if (entityXmlById.TryGetValue(ocenGuid, out var xmlStr) && !string.IsNullOrEmpty(xmlStr))
+                                if (entityXmlById.TryGetValue(nomenclatureCodeId, out var xmlStr) && !string.IsNullOrEmpty(xmlStr))
                                 {
                                     try
                                     {
@@ -242,7 +242,7 @@ namespace NorbeRex.iiko.db
                                     }
                                 }
 
-                                markCache[ocenGuid] = isMarked;
+                                markCache[nomenclatureCodeId] = isMarked;
                             }
                         }
 
@@ -330,8 +330,8 @@ namespace NorbeRex.iiko.db
 
                     foreach (var item in list)
                     {
-                        string SPIC = null;
-                        string PackageCode = null;
+                        string spic = null;
+                        string packageCode = null;
 
                         if (!string.IsNullOrEmpty(item.UzFiscalCode))
                         {
@@ -340,17 +340,17 @@ namespace NorbeRex.iiko.db
                                                : "//";
                             var parts = item.UzFiscalCode.Split(new[] { separator }, StringSplitOptions.None);
                             if (parts.Length > 0)
-                                SPIC = parts[0];
+                                spic = parts[0];
                             if (parts.Length > 1)
-                                PackageCode = parts[1];
+                                packageCode = parts[1];
                         }
 
                         result.Add(new ProductModel
                         {
                             Id = item.Id,
                             ProductName = item.ProductName,
-                            PackageCode = PackageCode,
-                            SPIC = SPIC
+                            PackageCode = packageCode,
+                            SPIC = spic
                         });
                     }
 
