@@ -25,12 +25,12 @@ namespace NorbeRex.FiscalDriveModels
                 lang = string.IsNullOrEmpty(global::NorbeRex.Properties.AppSettings.Default.Lang) ? DefaultLang : global::NorbeRex.Properties.AppSettings.Default.Lang;
             }
 
-            Dictionary<string, string> t;
-            if (Translations.TryGetValue(message.Trim(), out t))
+            Dictionary<string, string> byLang;
+            if (Translations.TryGetValue(message.Trim(), out byLang))
             {
                 string val;
-                if (t.TryGetValue(lang, out val)) return val;
-                if (lang != DefaultLang && t.TryGetValue(DefaultLang, out val)) return val;
+                if (byLang.TryGetValue(lang, out val)) return val;
+                if (lang != DefaultLang && byLang.TryGetValue(DefaultLang, out val)) return val;
             }
             return message;
         }
